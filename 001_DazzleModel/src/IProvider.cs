@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using Microsoft.Win32;
-using Dazzle.BaseClassLibrary.Win32;
 
 namespace Dazzle.Model {
     /// <summary>

@@ -6,6 +6,7 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using Dazzle.BaseClassLibrary.Collections.Specialized;
 
 namespace Dazzle.Model
 {

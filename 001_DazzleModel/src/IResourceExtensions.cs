@@ -1,5 +1,4 @@
 using System.Web;
-using Dazzle.BaseClassLibrary.Win32.Shell;
 using Dazzle.BaseClassLibrary.Collections.Generic;
 
 namespace Dazzle.Model

@@ -46,10 +46,9 @@ namespace xmlSignature
             {
                 X509Certificate2 curCert = keyData.Certificates[i] as X509Certificate2;
 
-                // This compares object references, so a match relies on the signature check having
-                // returned the very key object held by one of these certificates; if none matches,
-                // leafCert stays null.
-                if (curCert.PublicKey.Key == signingKey)
+                // The keys are compared by their public values, since a certificate may hand out a
+                // new key object on each call; if none matches, leafCert stays null.
+                if (curCert.PublicKey.Key.ToXmlString(false) == signingKey.ToXmlString(false))
                 {
                     leafCert = curCert;
                     break;

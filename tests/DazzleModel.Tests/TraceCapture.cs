@@ -1,0 +1,32 @@
+using System;
+using System.Diagnostics;
+using System.Text;
+using Xunit;
+
+// Tests here share the AuthManager service, the shared connection and the trace listeners.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Collects what the code traces while it is alive.
+/// </summary>
+sealed class TraceCapture : TraceListener
+{
+    readonly StringBuilder text = new StringBuilder();
+
+    public TraceCapture()
+    {
+        Trace.Listeners.Add(this);
+    }
+
+    public string Text => text.ToString();
+
+    public override void Write(string message) => text.Append(message);
+
+    public override void WriteLine(string message) => text.AppendLine(message);
+
+    protected override void Dispose(bool disposing)
+    {
+        Trace.Listeners.Remove(this);
+        base.Dispose(disposing);
+    }
+}
