@@ -5,7 +5,6 @@ using System.Security.Permissions;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using Obrotro.Diagnostics;
 using Obrotro.RedirectionManager.Manager.Common;
 
 namespace Obrotro.RedirectionManager.Manager.LocalIME

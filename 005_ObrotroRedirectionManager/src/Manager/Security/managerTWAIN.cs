@@ -2,7 +2,6 @@ using System;
 
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
-using Obrotro.Diagnostics;
 using Obrotro.RedirectionManager.Manager.Common;
 
 namespace Obrotro.RedirectionManager.Manager.Security
