@@ -45,7 +45,7 @@ namespace Cleanup
         /// <param name="valuename">valuename</param>
         /// <param name="defaultValue">valuename default</param>
         /// <returns>value</returns>
-        internal static Object GetValue(bool hklm, string key, string valuename, Object defaultValue)
+        internal static Object GetValue(bool hklm, string key, string valuename, Object defaultValue = null)
         {
             if (hklm)
             {
@@ -87,7 +87,7 @@ namespace Cleanup
         /// <param name="registryKey">key</param>
         /// <param name="subkey">sub key</param>
         /// <param name="throwOnException">throw on exception</param>
-        internal static void DeleteSubKeyTree(RegistryKey registryKey, String subkey, bool throwOnException)
+        internal static void DeleteSubKeyTree(RegistryKey registryKey, String subkey, bool throwOnException = false)
         {
             try
             {

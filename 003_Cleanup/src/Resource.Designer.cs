@@ -87,6 +87,15 @@ namespace Cleanup {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Allow as administrator.
+        /// </summary>
+        public static string Checkbox {
+            get {
+                return ResourceManager.GetString("Checkbox", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The clean-up process completed successfully.
         /// </summary>
         public static string Complete {

@@ -656,8 +656,7 @@ namespace Cleanup
     {
         public static void ResetICAConfig(bool perMachine)
         {
-            // Note the leading backslash in the subkey path.
-            using (RegistryKey obrotroKey = Registry.CurrentUser.OpenSubKey(@"\Software\Obrotro", true))
+            using (RegistryKey obrotroKey = Registry.CurrentUser.OpenSubKey(@"Software\Obrotro", true))
             {
                 RegUtils.DeleteSubKeyTree(obrotroKey, "ICA Client");
                 RegUtils.DeleteSubKeyTree(obrotroKey, "Program Neighborhood Agent");
