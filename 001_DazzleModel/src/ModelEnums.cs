@@ -101,8 +101,13 @@ namespace Dazzle.Model
     {
     }
 
+    /// <summary>
+    /// Network fetches the resources; CacheOrNetwork takes the cached list when there is one.
+    /// </summary>
     public enum RefreshMode
     {
+        Network,
+        CacheOrNetwork
     }
 
     public enum PackageStatus
@@ -111,13 +116,24 @@ namespace Dazzle.Model
 
     public enum LastRefreshStatus
     {
+        None,
+        Succeeded,
+        Failed
     }
 
+    /// <summary>
+    /// Legacy stores talk an XML protocol of their own rather than the web store's.
+    /// </summary>
     public enum StoreType
     {
+        Legacy
     }
 
     public enum ValidateURLStatus
     {
+        OK,
+        InvalidFormat,
+        UnsupportedScheme,
+        Unreachable
     }
 }

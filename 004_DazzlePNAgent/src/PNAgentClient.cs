@@ -15,13 +15,11 @@ using System.Xml;
 using Obrotro.DeliveryServices.Clients.AuthManager;
 using Dazzle;
 using Dazzle.BaseClassLibrary.Collections.Generic;
-using Dazzle.Community;
 using Dazzle.Credentials;
 using Dazzle.DB;
 using Dazzle.Install;
 using Dazzle.Install.Env;
 using Dazzle.Install.FastConnect;
-using Dazzle.Install.Installer;
 using Dazzle.LaunchUtils;
 using Dazzle.Model;
 using Dazzle.Model.Authentication;
@@ -75,11 +73,11 @@ namespace Dazzle.PNAgent
 
         private static readonly Dictionary<string, CredentialsFailure> _errorLookupTable =
      new Dictionary<string, CredentialsFailure>
-        {{errorIdBadCredentials, CredentialsFailure.Invalid},
+        {{errorIdBadCredentials, CredentialsFailure.BadCredentials},
          {errorIdPasswordExpired, CredentialsFailure.PasswordExpired},
          {errorIdAccountExpired, CredentialsFailure.AccountExpired},
          {errorIdAccountLockedOut, CredentialsFailure.AccountLockedOut},
-         {errorIdAccountDisabled, CredentialsFailure.Disabled},
+         {errorIdAccountDisabled, CredentialsFailure.AccountDisabled},
          {errorIdOutsideOfLogonHours, CredentialsFailure.OutsideLogonHours}};
 
         private bool allowSavePassword;
@@ -605,17 +603,17 @@ namespace Dazzle.PNAgent
 
                             switch (status)
                             {
-                                case (CredChangeStatus.NotSupported):
+                                case (CredChangeStatus.NoSupportedAuthMethod):
                                     Tracer.PNA.Error("Store '{0}' is not configued with any allowed authentication methods",
                                                       this.FriendlyName);
 
                                     throw new CommsError(this, "No available login methods");
 
-                                case (CredChangeStatus.OK):
+                                case (CredChangeStatus.CredsSupplied):
                                     continue;
 
-                                case (CredChangeStatus.Cancel):
-                                    throw new CommsError(this, "Cancelled by user", CredentialsFailure.LoginCancelled);
+                                case (CredChangeStatus.Cancelled):
+                                    throw new CommsError(this, "Cancelled by user", CredentialsFailure.Cancelled);
                             }
                         }
                     }
@@ -682,7 +680,7 @@ namespace Dazzle.PNAgent
                     }
                     else
                     {
-                        throw new CommsError(this, "No credentials", CredentialsFailure.Invalid);
+                        throw new CommsError(this, "No credentials", CredentialsFailure.BadCredentials);
                     }
                     break;
             }
@@ -815,7 +813,7 @@ namespace Dazzle.PNAgent
                 {
                     creds.SSOMode = SSOMode.SSOff;
                 }
-                throw new CommsError(this, "No SSOn credentials", CredentialsFailure.Invalid);
+                throw new CommsError(this, "No SSOn credentials", CredentialsFailure.BadCredentials);
             }
             else if (!string.IsNullOrEmpty(errorId) && _errorLookupTable.ContainsKey(errorId))
             {
@@ -1726,7 +1724,7 @@ namespace Dazzle.PNAgent
             using (Tracer.PNA.Block("GetCredentials ID={0} credentialsProblem={1}", ID, credentialsProblem))
             {
                 if (cred == null)
-                    return CredChangeStatus.NotSupported;
+                    return CredChangeStatus.NoSupportedAuthMethod;
 
                 var problem = credentialsProblem;
                 var firstTime = true;
@@ -1770,10 +1768,10 @@ namespace Dazzle.PNAgent
 
                     firstTime = false;
 
-                    if (status == CredChangeStatus.Cancel)
+                    if (status == CredChangeStatus.Cancelled)
                     {
                         Tracer.PNA.Trace("User cancelled login");
-                        return CredChangeStatus.Cancel;
+                        return CredChangeStatus.Cancelled;
                     }
 
                     try
@@ -1782,7 +1780,7 @@ namespace Dazzle.PNAgent
                         // back here instead of nesting another prompt loop.
                         this.ValidateCredentials(false);
                         Tracer.PNA.Trace("User supplied valid credentials");
-                        return CredChangeStatus.OK;
+                        return CredChangeStatus.CredsSupplied;
                     }
                     catch (CommsError e)
                     {
@@ -1796,14 +1794,14 @@ namespace Dazzle.PNAgent
                         {
                             Tracer.PNA.Error(e, "Exception thrown");
                             LoginMessage(dispatcher, CommonResource.LoginFailure, MessageBoxImage.Error);
-                            return CredChangeStatus.Cancel;
+                            return CredChangeStatus.Cancelled;
                         }
                     }
                     catch (Exception e)
                     {
                         Tracer.PNA.Error(e, "Exception thrown");
                         LoginMessage(dispatcher, CommonResource.LoginFailure, MessageBoxImage.Error);
-                        return CredChangeStatus.Cancel;
+                        return CredChangeStatus.Cancelled;
                     }
                 }
             }
@@ -1879,7 +1877,7 @@ namespace Dazzle.PNAgent
 
                 // Offline use is turned off when the local install is not deployed for offline
                 // use.
-                if (r.SupportsOfflineUse && !Env.Installer.GetRadeDeployApp_ByReg(ll.LocalRegistryKey))
+                if (r.SupportsOfflineUse && !Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(ll.LocalRegistryKey))
                 {
                     Tracer.PNA.Trace("Note offline capable server app is marked as not-offline on client");
                     r.SupportsOfflineUse = false;
@@ -2090,7 +2088,7 @@ namespace Dazzle.PNAgent
                 catch (CommsError e)
                 {
                     sessions = null;
-                    if (e.CredentialsProblem == CredentialsFailure.LoginCancelled)
+                    if (e.CredentialsProblem == CredentialsFailure.Cancelled)
                         return ReconnectStatus.Cancelled;
                     return ReconnectStatus.Failed;
                 }

@@ -10,11 +10,8 @@ using Dazzle.DB;
 using Dazzle.PNAgent.Icons;
 using Dazzle.PNAgent.LegacyImage;
 using System.Drawing;
-using Dazzle.ServiceUtils;
-using Dazzle.Win32;
 using System.IO;
 using System.Net;
-using Dazzle.AuthWebClient;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -192,7 +189,7 @@ namespace Dazzle.PNAgent
             Utils.AppendChild(e, "RadeOfflineMode").InnerText = RadeOfflineMode;
             if (IconThumb != null) // Footprint: new detail
                 Utils.AppendChild(e, "ImageThumb").InnerText = IconThumb;
-            if ((DetailsAttempted & PNADetails.FileTypes) == PNADetails.FileTypes)
+            if ((DetailsAttempted & (Details)PNADetails.FileTypes) == (Details)PNADetails.FileTypes)
             {
                 XmlElement fta = Utils.AppendChild(e, "FileTypes");
                 if (FileTypes != null)
@@ -285,13 +282,13 @@ namespace Dazzle.PNAgent
             string imagefilename;
             if (string.IsNullOrEmpty(_Icon16) && string.IsNullOrEmpty(_Icon32) && string.IsNullOrEmpty(_Icon48))
             {
-                if ((DetailsGot & PNADetails.Icon32) == PNADetails.Icon32)
+                if ((DetailsGot & (Details)PNADetails.Icon32) == (Details)PNADetails.Icon32)
                     imagefilename = ImageFile32;
-                else if ((DetailsGot & PNADetails.Icon48) == PNADetails.Icon48)
+                else if ((DetailsGot & (Details)PNADetails.Icon48) == (Details)PNADetails.Icon48)
                     imagefilename = ImageFile48;
-                else if ((DetailsGot & PNADetails.Icon16) == PNADetails.Icon16)
+                else if ((DetailsGot & (Details)PNADetails.Icon16) == (Details)PNADetails.Icon16)
                     imagefilename = ImageFile16;
-                else if ((DetailsGot & PNADetails.Icon256) == PNADetails.Icon256)
+                else if ((DetailsGot & (Details)PNADetails.Icon256) == (Details)PNADetails.Icon256)
                     imagefilename = ImageFile256;
                 else
                     imagefilename = null;
@@ -324,8 +321,8 @@ namespace Dazzle.PNAgent
         #endregion
         #region INTERNAL UPDATE.
 
-        void NoteDetailsGot(PNADetails d) { base.NoteDetailsGot(d); }
-        void GetDetails(PNADetails d, bool allowCredUI) { base.GetDetails(d, allowCredUI); }
+        void NoteDetailsGot(PNADetails d) { base.NoteDetailsGot((Details)d); }
+        void GetDetails(PNADetails d, bool allowCredUI) { base.GetDetails((Details)d, allowCredUI); }
 
         internal void AddClientType(string newClientType)
         {
@@ -339,7 +336,7 @@ namespace Dazzle.PNAgent
             try
             {
                 // for consistency with other providers we dont cast options.icon into a RID unless we manage to get and cache the icon image
-                if (value != null && ((DetailsGot & PNADetails.Icon32) != PNADetails.Icon32))
+                if (value != null && ((DetailsGot & (Details)PNADetails.Icon32) != (Details)PNADetails.Icon32))
                     using (Bitmap b = ImgConverter.ConvertImage(value))
                         CacheImage(Details.Icon32, b);
             }
@@ -404,7 +401,7 @@ namespace Dazzle.PNAgent
 
         internal void NoteCheckedOnNetwork(PNADetails requestedDetails)
         {
-            NoteCheckedFromNetwork(requestedDetails);
+            NoteCheckedFromNetwork((Details)requestedDetails);
         }
 
         #endregion
@@ -536,10 +533,10 @@ namespace Dazzle.PNAgent
                 job.RegPropertiesToAdd.Add(new KeyValuePair<string, object>("ShowOnStartmeu", ShowOnStartmenu.ToString()));
                 job.RegPropertiesToAdd.Add(new KeyValuePair<string, object>("StartmenuFolder", StartmenuFolder));
                 InstallerJob.Status status = InstallAPI.Install(job);
-                if (status == InstallerJob.Status.Succeeded || status == InstallerJob.Status.SucceededNoPath)
+                if (status == InstallerJob.Status.Installed_NoDownload || status == InstallerJob.Status.Installed_DownloadRequired)
                 {
                     LocalRegistryKey = job.AddRemoveProgramsRegistryKey;
-                    bool localCacheSubscribed = isAlsoSubscribe && status == InstallerJob.Status.SucceededNoPath;
+                    bool localCacheSubscribed = isAlsoSubscribe && status == InstallerJob.Status.Installed_DownloadRequired;
                     ResourceSubscriptionStateUtils.MarkSubscriptionSucceeded(this, localCacheSubscribed);
                 }
                 else

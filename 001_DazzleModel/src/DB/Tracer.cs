@@ -184,4 +184,15 @@ namespace Dazzle.DB
             return enabledKinds == null ? kind != TraceKind.DebugDetails : enabledKinds.Contains(kind);
         }
     }
+
+    /// <summary>
+    /// Entries for the event log, written to the trace with their type.
+    /// </summary>
+    public static class Log
+    {
+        public static void Write(System.Diagnostics.EventLogEntryType type, string format, params object[] args)
+        {
+            System.Diagnostics.Trace.WriteLine(string.Format(CultureInfo.InvariantCulture, format, args), "EventLog " + type);
+        }
+    }
 }
