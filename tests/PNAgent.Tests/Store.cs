@@ -92,6 +92,8 @@ sealed class Store : IDisposable
     {
         Server.Dispose();
         Directory.Delete(Data, true);
+        if (Directory.Exists(Config.AnthemStoreDirectory))
+            Directory.Delete(Config.AnthemStoreDirectory, true);
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro", false);
     }
 }
