@@ -115,4 +115,13 @@ public class CleanupTests
         Assert.False(Control.RunBlock("failing", "failing", () => throw new InvalidOperationException()));
         Assert.True(Control.RunBlock("working", "working", () => { }));
     }
+
+    [Fact]
+    public void TheWindowTextsComeFromTheEmbeddedResources()
+    {
+        Assert.Equal("Allow as administrator", Resource.Checkbox);
+        Assert.Equal("OK", Resource.ok);
+        Assert.Equal("Cancel", Resource.cancel);
+        Assert.Equal("Obrotro Receiver Clean-up", Resource.Title);
+    }
 }

@@ -79,4 +79,15 @@ public class ServerErrorTests : IDisposable
         Assert.Equal("No credentials", prompt.Message);
         Assert.True(prompt.UpdateCredentialsAndRetry);
     }
+
+    [Fact]
+    public void EveryFailureThePromptLoopMeetsHasAMessage()
+    {
+        var failures = new[] { CredentialsFailure.BadCredentials, CredentialsFailure.AccountExpired, CredentialsFailure.AccountLockedOut,
+            CredentialsFailure.AccountDisabled, CredentialsFailure.OutsideLogonHours };
+        foreach (var failure in failures)
+            Assert.NotNull(Dazzle.CommonResource.ResourceManager.GetString("LoginFailed" + failure));
+        Assert.NotNull(Dazzle.CommonResource.LoginFailure);
+        Assert.Contains("{2}", Dazzle.CommonResource.LogMsgNoAuthMethod);
+    }
 }

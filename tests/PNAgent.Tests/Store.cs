@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Xml.Linq;
 using Dazzle;
 using Dazzle.Model;
@@ -95,30 +93,5 @@ sealed class Store : IDisposable
         if (Directory.Exists(Config.AnthemStoreDirectory))
             Directory.Delete(Config.AnthemStoreDirectory, true);
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Obrotro", false);
-    }
-}
-
-/// <summary>
-/// Collects what the code traces while it is alive.
-/// </summary>
-sealed class TraceCapture : TraceListener
-{
-    readonly StringBuilder text = new StringBuilder();
-
-    public TraceCapture()
-    {
-        Trace.Listeners.Add(this);
-    }
-
-    public string Text => text.ToString();
-
-    public override void Write(string message) => text.Append(message);
-
-    public override void WriteLine(string message) => text.AppendLine(message);
-
-    protected override void Dispose(bool disposing)
-    {
-        Trace.Listeners.Remove(this);
-        base.Dispose(disposing);
     }
 }

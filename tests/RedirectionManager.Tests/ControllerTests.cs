@@ -202,6 +202,7 @@ public class UsbManagerTests
             var flash = host.Add<IFlashManager>(ManagerCategory.Flash, waitActive: false);
             var ime = host.Add<ILocalIMEManager>(ManagerCategory.LocalIME, waitActive: false);
             Assert.Equal(FlashFeatureState.Prompt, flash.RetrieveSettings().Get().FeatureState);
+            Assert.StartsWith("https://", flash.RetrieveSettings().Get().LearnMoreURL);
             Assert.False(flash.StoreSettings(new FlashSettings()));
             Assert.Equal(LocalIMEMode.Off, ime.RetrieveSettings().Get().IMEMode);
             Assert.False(ime.StoreSettings(new LocalIMESettings()));
@@ -305,6 +306,7 @@ public class SettingsManagerTests
             var flash = host.Add<IFlashManager>(ManagerCategory.Flash);
             var watch = System.Diagnostics.Stopwatch.StartNew();
             Assert.Equal(FlashFeatureState.Prompt, flash.RetrieveSettings().Get().FeatureState);
+            Assert.StartsWith("https://", flash.RetrieveSettings().Get().LearnMoreURL);
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(4));
         }
     }

@@ -1,10 +1,5 @@
-using System;
 using System.Diagnostics;
 using System.Text;
-using Xunit;
-
-// Tests here share the AuthManager service, the shared connection and the trace listeners.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Collects what the code traces while it is alive.
