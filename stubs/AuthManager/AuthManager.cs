@@ -10,7 +10,6 @@ namespace Obrotro.DeliveryServices.Clients.AuthManager
 {
     public enum ConnectionResult
     {
-        Success = 0,
         NotInitialized = 1,
         ServiceNotRunning = 2,
         AMPlatformError_IpcBroken = 0x8002,

@@ -204,7 +204,6 @@ namespace PNAgentServer
                 return;
             }
             var ica = new StringBuilder();
-            ica.Append("[Encoding]\r\nInputEncoding=UTF8\r\n\r\n[WFClient]\r\nVersion=2\r\n\r\n");
             ica.Append($"[ApplicationServers]\r\n{friendlyName}=\r\n\r\n[{friendlyName}]\r\n");
             ica.Append($"Address={(string)request.Element("HostId") ?? (string)app.Element("Address") ?? BaseAddress.Host}\r\n");
             ica.Append($"InitialProgram=#{name}\r\nTitle={friendlyName}\r\n");

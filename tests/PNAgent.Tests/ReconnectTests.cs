@@ -34,8 +34,11 @@ public class ReconnectTests : IDisposable
     [Fact]
     public void DisconnectedSessionsAreReconnectedThroughTheIcaClient()
     {
+        Store.Setting("FastConnectAPISupportEnabled", "true");
         PNAgentClient client = store.Create();
         Assert.Equal(ReconnectStatus.OK, client.ReconnectUserSessions(false, null));
+        using (var fastConnect = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Obrotro\Dazzle\FastConnect"))
+            Assert.Equal(1, fastConnect.GetValue("ReconnectInProgressSessions"));
         string opened = Opened(1);
         Assert.Contains("InitialProgram=#Notepad", opened);
         Assert.Contains("Address=host-a", opened);
