@@ -54,8 +54,16 @@ public class CleanupTests
         Machine.Value(Registry.CurrentUser, @"Software\Obrotro", "ReceiverCleanUpId", "7");
         // vclockdown
         Machine.Value(Registry.LocalMachine, Control.ControlPath, "CLIPBOARD", "0");
+        // process_dirty: a client process still running in this session
+        string receiver = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "Receiver");
+        Directory.CreateDirectory(Path.GetDirectoryName(receiver));
+        File.Copy("/bin/sleep", receiver);
+        var running = System.Diagnostics.Process.Start(receiver, "60");
+        Assert.False(running.WaitForExit(100));
 
         Control.Cleanup(false, false);
+
+        Assert.True(running.WaitForExit(5000));
 
         Assert.False(Machine.Exists(Registry.CurrentUser, installed));
         Assert.False(Machine.Exists(Registry.CurrentUser, native));
