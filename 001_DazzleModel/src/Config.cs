@@ -30,7 +30,7 @@ namespace Dazzle
     public static class Config
     {
         const string DazzleKey = @"Software\Obrotro\Dazzle";
-        internal const string SitesKey = DazzleKey + @"\Sites";
+        const string SitesKey = DazzleKey + @"\Sites";
 
         static object Value(string name)
         {

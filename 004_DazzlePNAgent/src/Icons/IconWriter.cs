@@ -16,18 +16,19 @@ namespace Dazzle.PNAgent.Icons
     {
         public class IconInfo
         {
+            /// <summary>
+            /// The only format the server sends icons in is raw.
+            /// </summary>
             public IconInfo(string encoding, int size, int bpp, string format)
             {
                 Encoding = encoding;
                 Size = size;
                 Bpp = bpp;
-                Format = format;
             }
 
             public string Encoding { get; private set; }
             public int Size { get; private set; }
             public int Bpp { get; private set; }
-            public string Format { get; private set; }
         }
 
         static byte[] Pixels(string encoding, int size, int bpp)
