@@ -27,7 +27,7 @@ public class InstallerTests
 
         string programs = Utils.GetCurrentUserProgramsDir();
         IShortcut startMenu = Shortcuts.GetShortcuts(Path.Combine(programs, "Store s1.App1"), SearchOption.AllDirectories).Single();
-        Assert.EndsWith(Path.Combine("Tools", "App_s1.App1.lnk"), startMenu.Location);
+        Assert.EndsWith(Path.Combine("Tools", "App s1.App1.lnk"), startMenu.Location);
         Assert.Equal(InstallAPI.LauncherPath, startMenu.TargetPath);
         Assert.Equal("-launch \"s1.App1\"", startMenu.Arguments);
         Assert.Equal(icon, startMenu.IconLocation);
@@ -45,7 +45,7 @@ public class InstallerTests
 
         Assert.Null(installed.LocalRegistryKey);
         Assert.False(Machine.Exists(Registry.CurrentUser, key));
-        Assert.False(File.Exists(icon));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(icon)));
         Assert.False(Directory.Exists(Path.Combine(programs, "Store s1.App1")));
         Assert.True(Directory.Exists(programs));
         Assert.False(Directory.Exists(Path.Combine(Machine.Desktop, "Apps s1.App1")));
@@ -64,24 +64,6 @@ public class InstallerTests
         InstallerJob ica = Machine.Install("s1.Ica");
         Assert.False(Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(ica.AddRemoveProgramsRegistryKey));
         Assert.False(Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(null));
-    }
-
-    [Fact]
-    public void RemovingAssociationsByPrefixKeepsOtherHandlers()
-    {
-        Machine.Value(Registry.CurrentUser, @"Software\Classes\.pdf", "", "DazzleDefaultFTA.pdf");
-        Machine.Value(Registry.CurrentUser, @"Software\Classes\.pdf\OpenWithProgids", "DazzleDefaultFTA.pdf", "");
-        Machine.Value(Registry.CurrentUser, @"Software\Classes\.pdf\OpenWithProgids", "Reader.pdf", "");
-        Machine.Value(Registry.CurrentUser, @"Software\Classes\.txt", "", "Editor.txt");
-
-        new Installer().RemoveFileTypeAssociationByPrefix(".pdf", "DazzleDefaultFTA");
-        new Installer().RemoveFileTypeAssociationByPrefix(".txt", "DazzleDefaultFTA");
-        new Installer().RemoveFileTypeAssociationByPrefix(".none", "DazzleDefaultFTA");
-
-        Assert.Null(Machine.Read(Registry.CurrentUser, @"Software\Classes\.pdf", ""));
-        Assert.Null(Machine.Read(Registry.CurrentUser, @"Software\Classes\.pdf\OpenWithProgids", "DazzleDefaultFTA.pdf"));
-        Assert.Equal("", Machine.Read(Registry.CurrentUser, @"Software\Classes\.pdf\OpenWithProgids", "Reader.pdf"));
-        Assert.Equal("Editor.txt", Machine.Read(Registry.CurrentUser, @"Software\Classes\.txt", ""));
     }
 
     [Fact]

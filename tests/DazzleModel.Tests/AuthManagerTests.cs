@@ -109,7 +109,6 @@ public class AuthManagerTests : IDisposable
         Assert.Throws<ConnectionException>(() => connection.CreateRequestContext(Store, "PNA", AuthenticationFlags.None));
         Assert.Equal(1, built);
 
-        SetRetries("0", "0");
         var reconnecting = new AutoReconnectingAuthManagerConnection(() =>
         {
             built++;

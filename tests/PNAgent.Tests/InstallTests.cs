@@ -43,15 +43,36 @@ public class InstallTests : IDisposable
             byte[] icon = File.ReadAllBytes((string)entry.GetValue("DisplayIcon"));
             Assert.Equal(new byte[] { 0, 0, 1, 0, 2, 0 }, icon.Take(6));
         }
-        string startMenu = Path.Combine(Utils.GetCurrentUserProgramsDir(), "Store Apps", "Tools", "Notepad_(Test_store).lnk");
+        string startMenu = Path.Combine(Utils.GetCurrentUserProgramsDir(), "Store Apps", "Tools", "Notepad (Test store).lnk");
         Assert.Equal(InstallAPI.LauncherPath, Shortcuts.Read(startMenu).TargetPath);
-        Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Notepad_on_Test_store.lnk")));
+        Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Notepad on Test store.lnk")));
         foreach (string extension in new[] { ".txt", ".log" })
             using (RegistryKey type = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + extension))
                 Assert.StartsWith("Dazzle.", (string)type.GetValue(""));
     }
 
     static string InstallKey(IResource resource) => resource.RID.Replace(' ', '_');
+
+    [Fact]
+    public void UninstallingAnAppLeavesTheIconOfTheSameNamedAppFromAnotherStore()
+    {
+        PNAResource first = store.Refresh(store.Create())[0];
+        PNAResource second = store.Refresh(store.Create())[0];
+        first.Install(true, false);
+        second.Install(true, false);
+        string firstIcon = DisplayIcon(first), secondIcon = DisplayIcon(second);
+
+        InstallAPI.Uninstall(first);
+
+        Assert.False(File.Exists(firstIcon));
+        Assert.True(File.Exists(secondIcon));
+    }
+
+    static string DisplayIcon(IResource resource)
+    {
+        using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(resource.LocalRegistryKey))
+            return (string)entry.GetValue("DisplayIcon");
+    }
 
     [Fact]
     public void AStreamedAppNeedsADownloadAndAFailedInstallIsMarked()

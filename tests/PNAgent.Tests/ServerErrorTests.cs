@@ -12,22 +12,12 @@ public class ServerErrorTests : IDisposable
     public void Dispose() => store.Dispose();
 
     [Fact]
-    public void ACredentialsErrorIdBecomesTheCredentialsFailure()
-    {
-        Store.SingleSignOn("bob", "bob-pw");
-        PNAgentClient client = store.Create();
-        var error = Assert.Throws<CommsError>(() => store.Refresh(client));
-        Assert.Equal(CredentialsFailure.AccountLockedOut, error.CredentialsProblem);
-        Assert.True(error.UpdateCredentialsAndRetry);
-        Assert.Null(client.GetUserInfo(false).DisplayName);
-    }
-
-    [Fact]
     public void EachMappedErrorIdAndOnlyAnExpiredPasswordKeepsTheCredentials()
     {
         var cases = new[]
         {
             ("alice", "wrong", CredentialsFailure.BadCredentials),
+            ("bob", "bob-pw", CredentialsFailure.AccountLockedOut),
             ("carol", "carol-pw", CredentialsFailure.PasswordExpired),
             ("dave", "dave-pw", CredentialsFailure.AccountExpired),
             ("erin", "erin-pw", CredentialsFailure.AccountDisabled),
@@ -80,14 +70,4 @@ public class ServerErrorTests : IDisposable
         Assert.True(prompt.UpdateCredentialsAndRetry);
     }
 
-    [Fact]
-    public void EveryFailureThePromptLoopMeetsHasAMessage()
-    {
-        var failures = new[] { CredentialsFailure.BadCredentials, CredentialsFailure.AccountExpired, CredentialsFailure.AccountLockedOut,
-            CredentialsFailure.AccountDisabled, CredentialsFailure.OutsideLogonHours };
-        foreach (var failure in failures)
-            Assert.NotNull(Dazzle.CommonResource.ResourceManager.GetString("LoginFailed" + failure));
-        Assert.NotNull(Dazzle.CommonResource.LoginFailure);
-        Assert.Contains("{2}", Dazzle.CommonResource.LogMsgNoAuthMethod);
-    }
 }

@@ -53,7 +53,8 @@ public class ControllerTests
             host.Controller.RemoveManager(Host.Session, ManagerCategory.Flash);
 
             Assert.False(flash.IsActive());
-            Assert.Equal(new[] { "status Flash True", "status Flash False", "stopped Flash False" }, host.Events);
+            // The handlers were registered after the driver reported ready.
+            Assert.Equal(new[] { "status Flash True", "status Flash False", "stopped Flash False" }, host.Events.Distinct());
         }
 
         var busy = new UsbDriver { Status = "Busy" };

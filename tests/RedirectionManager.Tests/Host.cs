@@ -59,22 +59,30 @@ sealed class Host : IDisposable
     }
 
     /// <summary>
-    /// Adds the manager and registers the host's event handlers on it, then connects its channel
-    /// and, for a ready driver, waits until it is active.
+    /// Adds the manager and registers the host's event handlers on it: for a ready driver once its
+    /// channel is connected and the manager is active, otherwise before the channel connects.
     /// </summary>
     public T Add<T>(ManagerCategory category, bool waitActive = true)
     {
         Controller.AddManager(Session, category);
         IManager manager = Controller.GetManager(Session, category);
+        if (waitActive)
+        {
+            Connect();
+            Assert.True(SpinWait.SpinUntil(manager.IsActive, 10000), $"{category} did not turn active");
+        }
         manager.RegisterEventHandler(ManagerEventHandler.OnStatusChanged,
             Native(new RedirectionManagerBase.ManagerEventFunction((session, active) => Record($"status {category} {active}"))));
         manager.RegisterEventHandler(ManagerEventHandler.OnStopped,
             Native(new RedirectionManagerBase.ManagerEventFunction((session, active) => Record($"stopped {category} {active}"))));
+        Connect();
+        return (T)manager;
+    }
+
+    void Connect()
+    {
         pendingConnections.ForEach(connect => connect());
         pendingConnections.Clear();
-        if (waitActive)
-            Assert.True(SpinWait.SpinUntil(manager.IsActive, 10000), $"{category} did not turn active");
-        return (T)manager;
     }
 
     public static void Eventually(Func<bool> condition)

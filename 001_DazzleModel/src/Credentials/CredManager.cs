@@ -237,14 +237,15 @@ namespace Dazzle.Credentials
         }
 
         /// <summary>
-        /// Asks for a new password and has the store change it; this client cannot change a
-        /// password at the domain itself, so a direct-only store offers no way to.
+        /// Asks for a new password and has the store change it. This client cannot change a
+        /// password at the domain itself, so where the store offers no way to, it asks for the
+        /// user's credentials instead, and the user can give others or cancel.
         /// </summary>
         public CredChangeStatus PromptForNewPassword()
         {
             if (changePasswordMethod == ChangePasswordMethod.None || changePasswordMethod == ChangePasswordMethod.DirectOnly
                 || changePasswordUrl == null || credentials == null)
-                return CredChangeStatus.NoSupportedAuthMethod;
+                return PromptUser();
             string[] answer = Ask(storeName, ("Old password", true, null), ("New password", true, null));
             if (answer == null)
                 return CredChangeStatus.Cancelled;

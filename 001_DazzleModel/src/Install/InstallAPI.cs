@@ -22,6 +22,8 @@ namespace Dazzle.Install
         internal const string NativeAppsKey = @"Software\Obrotro\Dazzle\Native";
         const string FileTypePrefix = "Dazzle.";
 
+        static string IconsDirectory => Path.Combine(Config.AnthemStoreDirectory, "Icons");
+
         public static string LauncherPath => Path.Combine(Config.AnthemInstallDirectory, "SelfService.exe");
 
         public static InstallerJob.Status Install(InstallerJob job)
@@ -40,7 +42,7 @@ namespace Dazzle.Install
                     string icon = null;
                     if (job.ProgramIcon != null)
                     {
-                        string iconDirectory = Path.Combine(Config.AnthemStoreDirectory, "Icons");
+                        string iconDirectory = Path.Combine(IconsDirectory, name);
                         Directory.CreateDirectory(iconDirectory);
                         job.ProgramIcon.WriteToFile(iconDirectory);
                         icon = Path.Combine(iconDirectory, job.ProgramIcon.Filename);
@@ -103,17 +105,25 @@ namespace Dazzle.Install
         static string CreateShortcut(string root, string relativeFolder, string name, string launcher, string arguments,
             string icon, string description)
         {
-            string location = Path.Combine(Path.Combine(root, relativeFolder ?? ""), SafeName(name) + ".lnk");
+            string location = Path.Combine(Path.Combine(root, relativeFolder ?? ""), FileName(name) + ".lnk");
             Shortcuts.Create(location, launcher, arguments, Path.GetDirectoryName(launcher), icon, description);
             return location;
         }
 
         /// <summary>
-        /// A name fit for a file, a registry key or a ProgID.
+        /// A name fit for a registry key or a ProgID.
         /// </summary>
         internal static string SafeName(string name)
         {
-            return new string((name ?? "").Select(c => "\\/:*?\"<>| ".IndexOf(c) >= 0 ? '_' : c).ToArray());
+            return FileName(name).Replace(' ', '_');
+        }
+
+        /// <summary>
+        /// The name with the characters a file name cannot hold replaced.
+        /// </summary>
+        static string FileName(string name)
+        {
+            return new string((name ?? "").Select(c => "\\/:*?\"<>|".IndexOf(c) >= 0 ? '_' : c).ToArray());
         }
 
         /// <summary>
@@ -149,7 +159,7 @@ namespace Dazzle.Install
                     DeleteIfEmpty(Installer.ClassesKey + "\\" + extension);
                 }
 
-                var roots = new[] { Utils.GetCurrentUserProgramsDir(), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) };
+                var roots = new[] { Utils.GetCurrentUserProgramsDir(), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), IconsDirectory };
                 foreach (string file in files)
                 {
                     if (File.Exists(file))

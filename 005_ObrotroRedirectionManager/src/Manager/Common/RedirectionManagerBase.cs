@@ -51,7 +51,8 @@ namespace Obrotro.RedirectionManager.Manager.Common
         }
 
         /// <summary>
-        /// Both handlers are called with this manager's session id and whether it is active.
+        /// Both handlers are called with this manager's session id and whether it is active. A
+        /// status handler registered on a manager that is already active is told so at once.
         /// </summary>
         public void RegisterEventHandler(ManagerEventHandler code, IntPtr ptrNativeFunction)
         {
@@ -60,6 +61,8 @@ namespace Obrotro.RedirectionManager.Manager.Common
             {
                 case ManagerEventHandler.OnStatusChanged:
                     statusChanged = handler;
+                    if (isActive)
+                        handler(SessionId, true);
                     break;
                 case ManagerEventHandler.OnStopped:
                     stopped = handler;
