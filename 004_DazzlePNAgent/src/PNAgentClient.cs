@@ -496,7 +496,7 @@ namespace Dazzle.PNAgent
 
         /// <summary>
         /// Fetches an ICA file for a resource. Passing retryKey repeats a request that the server
-        /// asked to retry later. The URL returned is always the default launch URL.
+        /// asked to retry later. The URL returned is the launch URL that was used.
         /// </summary>
         string IICAProvider.GetICAFile(string InName, string retryKey, bool allowCredUI, out string url, bool isRequestForPreLaunch)
         {
@@ -548,7 +548,7 @@ namespace Dazzle.PNAgent
                         "<LogonMethod>smartcard_prompt</LogonMethod>" +
                         "<ClientType>ica30</ClientType>" +
                         "<ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options>" +
-                        "</PNAgentResourceRequest>", InName, Dns.GetHostName(), ip);
+                        "</PNAgentResourceRequest>", SecurityElement.Escape(InName), Dns.GetHostName(), ip);
 
                 var reqString = new StringBuilder(request.Length + 1);
                 reqString.Append(request);
@@ -568,7 +568,7 @@ namespace Dazzle.PNAgent
                 reply1 = DoRequest(launchURL_integrated, launchURL_default, req1, req3, allowCredUI, isRequestForPreLaunch);
             }
 
-            url = launchURL_default.ToString();
+            url = bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString();
             return reply1;
         }
 
@@ -1096,7 +1096,7 @@ namespace Dazzle.PNAgent
                             {
                                 // Opened with CreateSubKey, so the Properties key is created if it
                                 // does not exist.
-                                RegistryKey k2 = k.CreateSubKey("Properties");
+                                using (RegistryKey k2 = k.CreateSubKey("Properties"))
                                 if (k2 != null)
                                 {
                                     k2.SetValue("PutShortcutsInStartMenu", "true");
@@ -1125,7 +1125,7 @@ namespace Dazzle.PNAgent
                         {
                             if (k != null)
                             {
-                                RegistryKey k2 = k.CreateSubKey("properties");
+                                using (RegistryKey k2 = k.CreateSubKey("properties"))
                                 if (k2 != null)
                                 {
                                     k2.SetValue("PutShortcutsOnDesktop", "true");
@@ -1161,7 +1161,7 @@ namespace Dazzle.PNAgent
                         {
                             if (k != null)
                             {
-                                RegistryKey k2 = k.CreateSubKey("properties");
+                                using (RegistryKey k2 = k.CreateSubKey("properties"))
                                 if (k2 != null)
                                 {
                                     // Stored as the decimal text of the combined flags. The config
@@ -1696,7 +1696,7 @@ namespace Dazzle.PNAgent
         public override void Reset(bool clearPersistentCaches)
         {
             base.Reset(clearPersistentCaches);
-            this.cred.ScrubCredentials(true, false);
+            this.cred?.ScrubCredentials(true, false);
         }
 
         /// <summary>
@@ -2009,7 +2009,7 @@ namespace Dazzle.PNAgent
 
         public override UserInfo GetUserInfo(bool allowCredUi)
         {
-            return new UserInfo { DisplayName = this.cred.UserName, EmailAddress = string.Empty };
+            return new UserInfo { DisplayName = this.cred?.UserName, EmailAddress = string.Empty };
         }
 
         /// <summary>

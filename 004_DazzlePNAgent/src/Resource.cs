@@ -486,6 +486,7 @@ namespace Dazzle.PNAgent
                     RadeLicenseType = newResource.RadeLicenseType;
                     RadeOfflineMode = newResource.RadeOfflineMode;
                 }
+                _Thumbprint = null;
             }
         }
 
@@ -606,8 +607,10 @@ namespace Dazzle.PNAgent
                     // use http
                     WebRequest req = WebRequest.Create(imgUrl);
                     Utils.UpdateUserAgent(req, false); 
+                    // The image is copied, since one read from a stream needs the stream kept open.
                     using (WebResponse resp = req.GetResponse())
-                        image = Image.FromStream(resp.GetResponseStream());
+                    using (Image streamed = Image.FromStream(resp.GetResponseStream()))
+                        image = new Bitmap(streamed);
                 }
             }
             catch (Exception e)
@@ -618,6 +621,7 @@ namespace Dazzle.PNAgent
             CacheImage(Details.Icon16, image);
             CacheImage(Details.Icon32, image);
             CacheImage(Details.Icon48, image);
+            image.Dispose();
             return true;
         }
         internal bool SetIcoFromURL(string icoURL)

@@ -95,6 +95,9 @@ public class StoreTests : IDisposable
             Assert.Equal("No allowed logon methods", Assert.Throws<CommsError>(() => store.Refresh(store.Create())).Message);
             Assert.Contains("offers no logon method", trace.Text);
         }
+        PNAgentClient withoutLogon = store.Create();
+        Assert.Null(withoutLogon.GetUserInfo(false).DisplayName);
+        withoutLogon.Reset(false);
 
         store.Edit("config.xml", c => c.Element("Logon").Remove());
         using (var trace = new TraceCapture())
@@ -250,6 +253,14 @@ public class EnumerationTests : IDisposable
         Assert.Contains("Application=Reports", rad);
         Assert.Null(((IRADProvider)client).GetRadFile(new Dazzle.ResourceProvider.LocalResource(null, "x", SubscriptionState.None,
             "x", "x", null, null, null, null, false, false, null), false));
+
+        store.Edit("config.xml", c =>
+        {
+            c.Element("Request").Element("Resource").Element("Location").Name = "Smartcard_Location";
+            c.Element("Logon").Element("LogonMethod").Value = "smartcard_prompt";
+        });
+        Assert.Null(((IICAProvider)store.Create()).GetICAFile("Notepad", null, false, out url, false));
+        Assert.Equal(new Uri(store.Server.BaseAddress, "launch").ToString(), url);
     }
 }
 
