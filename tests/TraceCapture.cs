@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Text;
 
 /// <summary>
-/// Collects what the code traces while it is alive.
+/// Collects what the code traces, from any thread, while it is alive.
 /// </summary>
 sealed class TraceCapture : TraceListener
 {
@@ -13,11 +13,22 @@ sealed class TraceCapture : TraceListener
         Trace.Listeners.Add(this);
     }
 
-    public string Text => text.ToString();
+    public string Text
+    {
+        get { lock (text) return text.ToString(); }
+    }
 
-    public override void Write(string message) => text.Append(message);
+    public override void Write(string message)
+    {
+        lock (text)
+            text.Append(message);
+    }
 
-    public override void WriteLine(string message) => text.AppendLine(message);
+    public override void WriteLine(string message)
+    {
+        lock (text)
+            text.AppendLine(message);
+    }
 
     protected override void Dispose(bool disposing)
     {

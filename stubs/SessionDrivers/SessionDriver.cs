@@ -1,7 +1,8 @@
 // Stand-in for the drivers in the remote session, which are outside this project. Each one sits at
 // the session end of a manager's virtual channel: it connects to the pipe the host names, reports
 // its status, and answers the managers' XML messages from the data it was given. Messages are
-// framed by their length as a four-byte little-endian integer, as the managers frame them.
+// framed by their length as a four-byte little-endian integer, as the managers frame them. A
+// message that is not well-formed XML ends the driver's connection.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -86,7 +87,7 @@ namespace SessionDrivers
                     Answer(message);
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is TimeoutException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is TimeoutException || e is System.Xml.XmlException)
             {
             }
             Disconnect();

@@ -72,7 +72,7 @@ public class UsbManagerTests
     static UsbDriver Driver()
     {
         var driver = new UsbDriver { NewDevices = "Always", ExistingDevices = "Ignore", ExistingDevicesReadOnly = true };
-        driver.Devices.Add(new SessionUsbDevice { Name = "Scanner", Id = "S2", VID = "04A9", PID = "1909", Release = "0100" });
+        driver.Devices.Add(new SessionUsbDevice { Name = "Scanner", Id = @"USB\VID_04A9&PID_1909\S2", VID = "04A9", PID = "1909", Release = "0100" });
         driver.Devices.Add(new SessionUsbDevice { Name = "Headset", Id = "H1", Generic = true, OptiEnabled = true, Connection = "OtherSession" });
         driver.Devices.Add(new SessionUsbDevice { Name = "Scanner", Id = "S1", DenyRule = true });
         return driver;
@@ -86,7 +86,7 @@ public class UsbManagerTests
         {
             var usb = host.Add<IUsbManager>(ManagerCategory.USB);
             var devices = usb.ListDevices().Select(d => d.Get()).ToArray();
-            Assert.Equal(new[] { "H1", "S1", "S2" }, devices.Select(d => d.DeviceId));
+            Assert.Equal(new[] { "H1", "S1", @"USB\VID_04A9&PID_1909\S2" }, devices.Select(d => d.DeviceId));
             Assert.True(devices[0].GenericDevice && devices[0].OptiVCEnabled);
             Assert.Equal(UsbDeviceConnectionStatus.OtherSession, devices[0].ConnectionStatus);
             Assert.True(devices[1].DenyRule);
@@ -215,6 +215,13 @@ public class UsbManagerTests
         protected override void Answer(XElement message) => Disconnect();
     }
 
+    sealed class SilentUsbDriver : UsbDriver
+    {
+        protected override void Answer(XElement message)
+        {
+        }
+    }
+
     [Fact]
     public async Task ADroppedPipeWakesAWaitingCallWithoutData()
     {
@@ -233,6 +240,16 @@ public class UsbManagerTests
             Assert.Same(retrieving, await Task.WhenAny(retrieving, Task.Delay(10000)));
             Assert.IsType<UsbSettings>(await retrieving);
             Assert.False(((IManager)usb).IsActive());
+        }
+        var silent = new SilentUsbDriver();
+        using (var host = new Host(("CTXGUSB", silent)))
+        {
+            var usb = host.Add<IUsbManager>(ManagerCategory.USB);
+            var listing = Task.Run(() => usb.ListDevices());
+            Host.Eventually(() => silent.Received.Contains("USBDeviceList"));
+            host.Controller.RemoveManager(Host.Session, ManagerCategory.USB);
+            Assert.Same(listing, await Task.WhenAny(listing, Task.Delay(10000)));
+            Assert.Null(await listing);
         }
     }
 
@@ -309,6 +326,28 @@ public class SettingsManagerTests
             Assert.Equal(FlashFeatureState.Prompt, flash.RetrieveSettings().Get().FeatureState);
             Assert.StartsWith("https://", flash.RetrieveSettings().Get().LearnMoreURL);
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(4));
+        }
+    }
+
+    [Fact]
+    public async Task ASettingsReplyThatCannotBeReadLeavesTheLockFree()
+    {
+        var flashDriver = new FlashDriver { FeatureState = "Maybe" };
+        var imeDriver = new LocalImeDriver { Mode = "Sometimes" };
+        using (var trace = new TraceCapture())
+        using (var host = new Host(("CTXFLS2", flashDriver), ("CTXIME ", imeDriver)))
+        {
+            var flash = host.Add<IFlashManager>(ManagerCategory.Flash);
+            var ime = host.Add<ILocalIMEManager>(ManagerCategory.LocalIME);
+            var flashRetrieving = Task.Run(() => flash.RetrieveSettings());
+            var imeRetrieving = Task.Run(() => ime.RetrieveSettings());
+            Host.Eventually(() => trace.Text.Split(new[] { "message not handled" }, StringSplitOptions.None).Length >= 3);
+            flashDriver.Disconnect();
+            imeDriver.Disconnect();
+            Assert.Same(flashRetrieving, await Task.WhenAny(flashRetrieving, Task.Delay(10000)));
+            Assert.Equal(FlashFeatureState.Prompt, (await flashRetrieving).Get().FeatureState);
+            Assert.Same(imeRetrieving, await Task.WhenAny(imeRetrieving, Task.Delay(10000)));
+            Assert.Equal(LocalIMEMode.Off, (await imeRetrieving).Get().IMEMode);
         }
     }
 }

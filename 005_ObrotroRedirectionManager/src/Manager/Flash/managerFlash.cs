@@ -109,37 +109,41 @@ namespace Obrotro.RedirectionManager.Manager.Flash
                         // Taken so the waiting RetrieveSettings reads a complete set of fields
                         // only after the Pulse below.
                         Monitor.Enter(SettingsData);
-
-                        // Elements must arrive in this order: FeatureState, DownloadURL, then
-                        // LearnMoreURL. The ReadOnly attribute has to be read before ReadString
-                        // moves past the element.
-                        if (reader.ReadToFollowing("FeatureState"))
+                        try
                         {
-                            attribString = reader.GetAttribute("ReadOnly");
-                            // A missing attribute keeps the earlier read-only value.
-                            if (attribString != null)
+                            // Elements must arrive in this order: FeatureState, DownloadURL, then
+                            // LearnMoreURL. The ReadOnly attribute has to be read before ReadString
+                            // moves past the element.
+                            if (reader.ReadToFollowing("FeatureState"))
                             {
-                                SettingsData.FeatureStateReadOnly = (attribString.ToLower() == "true");
+                                attribString = reader.GetAttribute("ReadOnly");
+                                // A missing attribute keeps the earlier read-only value.
+                                if (attribString != null)
+                                {
+                                    SettingsData.FeatureStateReadOnly = (attribString.ToLower() == "true");
+                                }
+
+                                // Text that is not an enum name throws here; the lock is still
+                                // released below, without waking the waiter.
+                                SettingsData.FeatureState = (COM.FlashFeatureState)Enum.Parse(typeof(COM.FlashFeatureState), reader.ReadString());
+                            }
+                        
+                            if (reader.ReadToFollowing("DownloadURL"))
+                            {
+                                SettingsData.DownloadURL = reader.ReadString();
                             }
 
-                            // Text that is not an enum name throws here while the lock is still
-                            // held.
-                            SettingsData.FeatureState = (COM.FlashFeatureState)Enum.Parse(typeof(COM.FlashFeatureState), reader.ReadString());
+                            if (reader.ReadToFollowing("LearnMoreURL"))
+                            {
+                                SettingsData.LearnMoreURL = reader.ReadString();
+                            }
+
+                            Monitor.Pulse(SettingsData);
                         }
-                        
-                        if (reader.ReadToFollowing("DownloadURL"))
+                        finally
                         {
-                            SettingsData.DownloadURL = reader.ReadString();
+                            Monitor.Exit(SettingsData);
                         }
-
-                        if (reader.ReadToFollowing("LearnMoreURL"))
-                        {
-                            SettingsData.LearnMoreURL = reader.ReadString();
-                        }
-
-                        Monitor.Pulse(SettingsData);
-
-                        Monitor.Exit(SettingsData);
 
                         break;
                     default:

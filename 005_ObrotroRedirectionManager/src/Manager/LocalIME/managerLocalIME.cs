@@ -57,30 +57,34 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
                     // filling the fields.
                     case "LocalIMERetrieveSettings":
                         Monitor.Enter(SettingsData);
-
-                        // ReadToFollowing only moves forward, so the elements are expected in this
-                        // order: FeatureState, then LearnMoreURL, then IsIMEPageShown; one out of
-                        // order is skipped.
-                        if (reader.ReadToFollowing("FeatureState"))
+                        try
                         {
-                            // Enum.Parse throws on text that is not a member name, and the lock
-                            // taken above would then never be released.
-                            SettingsData.FeatureState = (COM.LocalIMEMode)Enum.Parse(typeof(COM.LocalIMEMode), reader.ReadString());
-                        }
+                            // ReadToFollowing only moves forward, so the elements are expected in this
+                            // order: FeatureState, then LearnMoreURL, then IsIMEPageShown; one out of
+                            // order is skipped.
+                            if (reader.ReadToFollowing("FeatureState"))
+                            {
+                                // Enum.Parse throws on text that is not a member name; the lock is
+                                // still released below, without waking the waiter.
+                                SettingsData.FeatureState = (COM.LocalIMEMode)Enum.Parse(typeof(COM.LocalIMEMode), reader.ReadString());
+                            }
                         
-                        if (reader.ReadToFollowing("LearnMoreURL"))
-                        {
-                            SettingsData.LearnMoreURL = reader.ReadString();
+                            if (reader.ReadToFollowing("LearnMoreURL"))
+                            {
+                                SettingsData.LearnMoreURL = reader.ReadString();
+                            }
+
+                            if (reader.ReadToFollowing("IsIMEPageShown"))
+                            {
+                                SettingsData.IsIMEPageShown = (COM.IMEPageShownMode)Enum.Parse(typeof(COM.IMEPageShownMode), reader.ReadString());
+                            }
+
+                            Monitor.Pulse(SettingsData);
                         }
-
-                        if (reader.ReadToFollowing("IsIMEPageShown"))
+                        finally
                         {
-                            SettingsData.IsIMEPageShown = (COM.IMEPageShownMode)Enum.Parse(typeof(COM.IMEPageShownMode), reader.ReadString());
+                            Monitor.Exit(SettingsData);
                         }
-
-                        Monitor.Pulse(SettingsData);
-
-                        Monitor.Exit(SettingsData);
 
                         break;
                     default:

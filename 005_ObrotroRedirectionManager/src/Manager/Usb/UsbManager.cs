@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Text;
 using System.Xml;
 using System.IO;
@@ -127,60 +128,63 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                         // Wait on it. Filling the list under the same lock and pulsing it wakes
                         // them only once DeviceListData is complete.
                         Monitor.Enter(DeviceListLock);
-                        Queue<UsbDevice> deviceQueue = new Queue<UsbDevice>();
-                        if (xr.ReadToFollowing("Item"))
+                        try
                         {
-                            do
+                            Queue<UsbDevice> deviceQueue = new Queue<UsbDevice>();
+                            if (xr.ReadToFollowing("Item"))
                             {
-                                XmlReader subtree = xr.ReadSubtree();
-                                // Every field up to Release has to be present, in this order; an
-                                // item that lacks one is dropped without a trace.
-                                if (subtree.ReadToFollowing("DeviceName"))
+                                do
                                 {
-                                    string displayName = subtree.ReadString();
-
-                                    if (subtree.ReadToFollowing("DeviceID"))
+                                    XmlReader subtree = xr.ReadSubtree();
+                                    // Every field up to Release has to be present, in this order; an
+                                    // item that lacks one is dropped without a trace.
+                                    if (subtree.ReadToFollowing("DeviceName"))
                                     {
-                                        string id = subtree.ReadString();
-                                        if (subtree.ReadToFollowing("Connection"))
-                                        {
-                                            string connectionStatus = subtree.ReadString();
-                                            if (subtree.ReadToFollowing("DeviceType"))
-                                            {
-                                                string deviceType = subtree.ReadString();
-                                                if (subtree.ReadToFollowing("OptiEnabled"))
-                                                {
-                                                    string optiEnabled = subtree.ReadString();
-                                                    if (subtree.ReadToFollowing("RedirectionMode"))
-                                                    {
-                                                        string redirectionMode = subtree.ReadString();
-                                                        if (subtree.ReadToFollowing("DenyRule"))
-                                                        {
-                                                            string denyRule = subtree.ReadString();
-                                                            if (subtree.ReadToFollowing("VID"))
-                                                            {
-                                                                string VID = subtree.ReadString();
-                                                                if (subtree.ReadToFollowing("PID"))
-                                                                {
-                                                                    string PID = subtree.ReadString();
-                                                                    if (subtree.ReadToFollowing("Release"))
-                                                                    {
-                                                                        string Release = subtree.ReadString();
+                                        string displayName = subtree.ReadString();
 
-                                                                        UsbDevice device = new UsbDevice();
-                                                                        device.DisplayName = displayName;
-                                                                        device.DeviceId = id;
-                                                                        device.ConnectionStatus = UsbDevice.FromString(connectionStatus);
-                                                                        // Only the exact lowercase strings "generic" and
-                                                                        // "true" count as set; any other value gives false.
-                                                                        device.GenericDevice = (deviceType == "generic");
-                                                                        device.OptiVCEnabled = (optiEnabled == "true");
-                                                                        device.GUsbMode = (redirectionMode == "true");
-                                                                        device.DenyRule = (denyRule == "true");
-                                                                        device.VID = VID;
-                                                                        device.PID = PID;
-                                                                        device.Release = Release;
-                                                                        deviceQueue.Enqueue(device);
+                                        if (subtree.ReadToFollowing("DeviceID"))
+                                        {
+                                            string id = subtree.ReadString();
+                                            if (subtree.ReadToFollowing("Connection"))
+                                            {
+                                                string connectionStatus = subtree.ReadString();
+                                                if (subtree.ReadToFollowing("DeviceType"))
+                                                {
+                                                    string deviceType = subtree.ReadString();
+                                                    if (subtree.ReadToFollowing("OptiEnabled"))
+                                                    {
+                                                        string optiEnabled = subtree.ReadString();
+                                                        if (subtree.ReadToFollowing("RedirectionMode"))
+                                                        {
+                                                            string redirectionMode = subtree.ReadString();
+                                                            if (subtree.ReadToFollowing("DenyRule"))
+                                                            {
+                                                                string denyRule = subtree.ReadString();
+                                                                if (subtree.ReadToFollowing("VID"))
+                                                                {
+                                                                    string VID = subtree.ReadString();
+                                                                    if (subtree.ReadToFollowing("PID"))
+                                                                    {
+                                                                        string PID = subtree.ReadString();
+                                                                        if (subtree.ReadToFollowing("Release"))
+                                                                        {
+                                                                            string Release = subtree.ReadString();
+
+                                                                            UsbDevice device = new UsbDevice();
+                                                                            device.DisplayName = displayName;
+                                                                            device.DeviceId = id;
+                                                                            device.ConnectionStatus = UsbDevice.FromString(connectionStatus);
+                                                                            // Only the exact lowercase strings "generic" and
+                                                                            // "true" count as set; any other value gives false.
+                                                                            device.GenericDevice = (deviceType == "generic");
+                                                                            device.OptiVCEnabled = (optiEnabled == "true");
+                                                                            device.GUsbMode = (redirectionMode == "true");
+                                                                            device.DenyRule = (denyRule == "true");
+                                                                            device.VID = VID;
+                                                                            device.PID = PID;
+                                                                            device.Release = Release;
+                                                                            deviceQueue.Enqueue(device);
+                                                                        }
                                                                     }
                                                                 }
                                                             }
@@ -190,20 +194,23 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                             }
                                         }
                                     }
+                                    xr.ReadEndElement();
                                 }
-                                xr.ReadEndElement();
+                                while (xr.ReadToFollowing("Item"));
                             }
-                            while (xr.ReadToFollowing("Item"));
+                            // An answer with no items gives an empty array, not null, so a waiting
+                            // ListDevices then returns zero devices.
+                            DeviceListData = new UsbDevice[deviceQueue.Count];
+                            for (int i = 0; i < DeviceListData.Length; i++)
+                            {
+                                DeviceListData[i] = deviceQueue.Dequeue();
+                            }
+                            Monitor.Pulse(DeviceListLock);
                         }
-                        // An answer with no items gives an empty array, not null, so a waiting
-                        // ListDevices then returns zero devices.
-                        DeviceListData = new UsbDevice[deviceQueue.Count];
-                        for (int i = 0; i < DeviceListData.Length; i++)
+                        finally
                         {
-                            DeviceListData[i] = deviceQueue.Dequeue();
+                            Monitor.Exit(DeviceListLock);
                         }
-                        Monitor.Pulse(DeviceListLock);
-                        Monitor.Exit(DeviceListLock);
                         break;
 
                     case "USBRetrieveSettings":
@@ -211,35 +218,40 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                         // lock. A waiting RetrieveSettings gets the object that was filled in
                         // here.
                         Monitor.Enter(SettingsData);
-
-                        // NewDevices property
-                        if (xr.ReadToFollowing("NewDevices"))
+                        try
                         {
-                            // ReadOnly is updated only when the attribute is there; otherwise the
-                            // last known value stays.
-                            string attribute = xr.GetAttribute("ReadOnly");
-                            if (attribute != null)
+                            // NewDevices property
+                            if (xr.ReadToFollowing("NewDevices"))
                             {
-                                // The value is lowered before comparing, so "True" and "TRUE"
-                                // count too; the device list fields above match case-sensitively.
-                                SettingsData.NewDevicesReadOnly = (attribute.ToLower() == "true");
+                                // ReadOnly is updated only when the attribute is there; otherwise the
+                                // last known value stays.
+                                string attribute = xr.GetAttribute("ReadOnly");
+                                if (attribute != null)
+                                {
+                                    // The value is lowered before comparing, so "True" and "TRUE"
+                                    // count too; the device list fields above match case-sensitively.
+                                    SettingsData.NewDevicesReadOnly = (attribute.ToLower() == "true");
+                                }
+                                SettingsData.NewDevices = UsbSettings.FromString(xr.ReadString());
                             }
-                            SettingsData.NewDevices = UsbSettings.FromString(xr.ReadString());
-                        }
 
-                        // ExistingDevices property
-                        if (xr.ReadToFollowing("ExistingDevices"))
+                            // ExistingDevices property
+                            if (xr.ReadToFollowing("ExistingDevices"))
+                            {
+                                string attribute = xr.GetAttribute("ReadOnly");
+                                if (attribute != null)
+                                {
+                                    SettingsData.ExistingDevicesReadOnly = (attribute.ToLower() == "true");
+                                }
+                                SettingsData.ExistingDevices = UsbSettings.FromString(xr.ReadString());
+                            }
+
+                            Monitor.Pulse(SettingsData);
+                        }
+                        finally
                         {
-                            string attribute = xr.GetAttribute("ReadOnly");
-                            if (attribute != null)
-                            {
-                                SettingsData.ExistingDevicesReadOnly = (attribute.ToLower() == "true");
-                            }
-                            SettingsData.ExistingDevices = UsbSettings.FromString(xr.ReadString());
+                            Monitor.Exit(SettingsData);
                         }
-
-                        Monitor.Pulse(SettingsData);
-                        Monitor.Exit(SettingsData);
                         break;
 
                     // An attach answer with an ErrorCode means the attach failed. The user is
@@ -262,7 +274,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                     {
                                         string DeviceID = xr.ReadString();
                                         TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach>" +
-                                                                            "<DeviceID>" + DeviceID + "</DeviceID>" +
+                                                                            "<DeviceID>" + SecurityElement.Escape(DeviceID) + "</DeviceID>" +
                                                                             "<Force>" + "1" + "</Force>" +
                                                                             "</USBDeviceAttach>"));
                                     }
@@ -487,8 +499,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             CdfLogger.TraceEntryExitLog("UsbManager::AttachDevice : Entry (D{0})", ((UsbDevice)device).DeviceId);
             if (isActive)
             {
-                // The device ID is put into the XML text as it stands, without escaping.
-                TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach>" + "<DeviceID>" + (((UsbDevice)device).DeviceId) + "</DeviceID>" + "</USBDeviceAttach>"));
+                TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach>" + "<DeviceID>" + SecurityElement.Escape(((UsbDevice)device).DeviceId) + "</DeviceID>" + "</USBDeviceAttach>"));
             }
             else
             {
@@ -502,7 +513,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             CdfLogger.TraceEntryExitLog("UsbManager::ReleaseDevice : Entry (D{0})", ((UsbDevice)device).DeviceId);
             if (isActive)
             {
-                TransmitData(Encoding.UTF8.GetBytes("<USBDeviceRelease>" + "<DeviceID>" + (((UsbDevice)device).DeviceId) + "</DeviceID>" + "</USBDeviceRelease>"));
+                TransmitData(Encoding.UTF8.GetBytes("<USBDeviceRelease>" + "<DeviceID>" + SecurityElement.Escape(((UsbDevice)device).DeviceId) + "</DeviceID>" + "</USBDeviceRelease>"));
             }
             else
             {
@@ -550,7 +561,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             CdfLogger.TraceEntryExitLog("UsbManager::SetRedirectionMode : Entry (D{0} as {1})", ((UsbDevice)device).DeviceId, gUsb ? "Generic" : "Optimized");
             if (isActive)
             {
-                TransmitData(Encoding.UTF8.GetBytes("<USBSetRedirectionMode>" + "<DeviceID>" + (((UsbDevice)device).DeviceId) + "</DeviceID>" + "<Generic>" + (gUsb ? "true" : "false") + "</Generic>" + "</USBSetRedirectionMode>"));
+                TransmitData(Encoding.UTF8.GetBytes("<USBSetRedirectionMode>" + "<DeviceID>" + SecurityElement.Escape(((UsbDevice)device).DeviceId) + "</DeviceID>" + "<Generic>" + (gUsb ? "true" : "false") + "</Generic>" + "</USBSetRedirectionMode>"));
             }
             else
             {
@@ -586,7 +597,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                             sb.Append("<USBDeviceRelease>");
                         }
                         sb.Append("<DeviceID>");
-                        sb.Append(device.DeviceId);
+                        sb.Append(SecurityElement.Escape(device.DeviceId));
                         sb.Append("</DeviceID>");
 
                         if (device.Attach)
@@ -637,14 +648,16 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         }
 
         /// <summary>
-        /// Marks the manager inactive before the base stops. Unlike PipeStateChange it doesn't
-        /// pulse the locks, so a thread already waiting stays blocked.
+        /// Marks the manager inactive before the base stops, and pulses the locks as
+        /// PipeStateChange does, so a thread already waiting returns without data.
         /// </summary>
         public override void Stop()
         {
             CdfLogger.TraceEntryExitLog("UsbManager::Stop : Entry");
             isActive = false;
             OnStatusActiveChanged();
+            lock (DeviceListLock) Monitor.Pulse(DeviceListLock);
+            lock (SettingsData) Monitor.Pulse(SettingsData);
             OnStopped();
             base.Stop();
             CdfLogger.TraceEntryExitLog("UsbManager::Stop : Exit");
