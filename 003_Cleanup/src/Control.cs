@@ -172,7 +172,7 @@ namespace Cleanup
             {
                 return true;
             }
-            if (RegUtils.HasRegKey(true, @"Software\Obrotro\Receiever"))
+            if (RegUtils.HasRegKey(true, @"Software\Obrotro\Receiver"))
             {
                 return true;
             }

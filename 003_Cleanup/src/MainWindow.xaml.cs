@@ -155,7 +155,9 @@ namespace Cleanup
             if (hide)
               this.Hide();
             var r = MessageBox.Show(this, msg, Resource.ObrotroReceiver, MessageBoxButton.OK, img);
-            if (r == MessageBoxResult.OK)
+            // Only a finished clean-up hides the window and restarts the client; after an error
+            // the window stays open for another attempt.
+            if (r == MessageBoxResult.OK && hide)
               Actions.RestartSSP();
           }
         ));

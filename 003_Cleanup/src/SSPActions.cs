@@ -524,12 +524,11 @@ namespace Cleanup
                     }
                     else
                     {
-                        // OpenSubKey can return null, for example on access denied. The recursive
-                        // call then throws on k.GetSubKeyNames, and that is caught and traced
-                        // inside the callee, where the trace's k.Name access throws again and
-                        // propagates to this level's catch. The nested key handles are never
-                        // disposed.
-                        CleanClasses(k.OpenSubKey(subkey, true));
+                        // OpenSubKey can return null, for example on access denied; that key is
+                        // skipped. Each nested key is closed once it has been cleaned.
+                        using (RegistryKey nested = k.OpenSubKey(subkey, true))
+                            if (nested != null)
+                                CleanClasses(nested);
                     }
                 }
 
@@ -673,9 +672,8 @@ namespace Cleanup
                     if (!System.IO.File.Exists(ExePath))
                         return; // just skip the step
 
-                    // Resets the ICA configuration to its registry defaults. Output is redirected
-                    // but never read, so a child that writes a lot could block on a full pipe
-                    // while WaitForExit waits for it.
+                    // Resets the ICA configuration to its registry defaults. The redirected output
+                    // is read and dropped, so a child that writes a lot cannot block on a full pipe.
                     ProcessStartInfo psi = new ProcessStartInfo(ExePath, "import --replace -f -all Configuration");
                     psi.CreateNoWindow = true;
                     psi.RedirectStandardOutput = true;
@@ -683,6 +681,8 @@ namespace Cleanup
                     psi.UseShellExecute = false;
 
                     Process p = Process.Start(psi);
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
 
                     // This wait has no timeout, so a hung IcaConf stalls the cleanup.
                     p.WaitForExit();
@@ -718,27 +718,27 @@ namespace Cleanup
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
-            icaConfPath = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Obrotro\ICA Client\icaconf.exe");
+            icaConfPath = Utils.ExpandEnvironmentVariables(@"%localappdata%\Obrotro\ICA Client\icaconf.exe");
 
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
-            icaConfPath = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Obrotro\Program Files\ICA Client\icaconf.exe");
+            icaConfPath = Utils.ExpandEnvironmentVariables(@"%localappdata%\Obrotro\Program Files\ICA Client\icaconf.exe");
 
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
-            icaConfPath = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Obrotro\Program Files (x86)\ICA Client\icaconf.exe");
+            icaConfPath = Utils.ExpandEnvironmentVariables(@"%localappdata%\Obrotro\Program Files (x86)\ICA Client\icaconf.exe");
 
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
-            icaConfPath = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Program Files\Obrotro\Receiver\icaconf.exe");
+            icaConfPath = Utils.ExpandEnvironmentVariables(@"%localappdata%\Program Files\Obrotro\Receiver\icaconf.exe");
 
             if (File.Exists(icaConfPath))
                 return icaConfPath;
 
-            icaConfPath = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Program Files (x86)\Obrotro\Receiver\icaconf.exe");
+            icaConfPath = Utils.ExpandEnvironmentVariables(@"%localappdata%\Program Files (x86)\Obrotro\Receiver\icaconf.exe");
 
             return icaConfPath;
         }
