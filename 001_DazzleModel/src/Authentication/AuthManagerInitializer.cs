@@ -85,9 +85,8 @@ namespace Dazzle.Model.Authentication
                 }
             }
 
-            // Each caller gets the same shared instance and must Dispose it once; the count is not
-            // updated atomically, so concurrent callers can lose an increment.
-            sharedConnection.Usage++;
+            // Each caller gets the same shared instance and must Dispose it once.
+            System.Threading.Interlocked.Increment(ref sharedConnection.Usage);
             return sharedConnection;
         }
     }
@@ -188,8 +187,7 @@ namespace Dazzle.Model.Authentication
         /// </summary>
         public void Dispose()
         {
-            Usage--;
-            if (Usage == 0)
+            if (System.Threading.Interlocked.Decrement(ref Usage) == 0)
             {
                 if (_internal != null)
                 {
@@ -423,6 +421,7 @@ namespace Dazzle.Model.Authentication
                 if (ex.ReasonForFailure == ConnectionStatusCodes.AMPlatformError_IpcBroken)
                 {
                     using (Tracer.AuthMan.Block("Attempting to replace connection and retry"))
+                    lock (this)
                     {
                         DestroyConnection();
                         CreateNewConnection();
@@ -455,6 +454,7 @@ namespace Dazzle.Model.Authentication
                 if (ex.ReasonForFailure == ConnectionStatusCodes.AMPlatformError_IpcBroken)
                 {
                     using (Tracer.AuthMan.Block("Attempting to replace connection and retry"))
+                    lock (this)
                     {
                         DestroyConnection();
                         CreateNewConnection();
