@@ -1,10 +1,8 @@
 using System;
 using System.Xml;
-using System.Xml.Xsl;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
 
@@ -12,21 +10,19 @@ namespace xmlSignature
 {
     public class xmlValidate
     {
-        private const string easterEgg1 = "xuTq9B6uufbDWxreFaeRi7+togCCb/2CjiMySFwiXcQ=";
+        private const string pinnedRootKeyHash = "xuTq9B6uufbDWxreFaeRi7+togCCb/2CjiMySFwiXcQ=";
 
-        private static string generateMagichash(string key1, string Key2)
+        private static string generateRootKeyHash(string keyValue, string keyParameters)
         {
-            string egg1 = "x1rticCITR1X";
+            string salt = "x1rticCITR1X";
 
-            string magicStr = key1 + egg1 + Key2;
+            string saltedKey = keyValue + salt + keyParameters;
 
             SHA256 mySHA256 = new SHA256Managed();
 
             // Encoding.Default depends on the machine's code page, but Base64 input is ASCII, so
             // the bytes come out the same everywhere.
-            string hashVal = Convert.ToBase64String(mySHA256.ComputeHash(System.Text.Encoding.Default.GetBytes(magicStr)));
-
-            return hashVal;
+            return Convert.ToBase64String(mySHA256.ComputeHash(Encoding.Default.GetBytes(saltedKey)));
         }
 
         /// <summary>
@@ -81,25 +77,25 @@ namespace xmlSignature
                     return ret;
                 }
 
-                // index 0 is leaf , 1 is the immediate Cert
+                // index 0 is leaf , 1 is the intermediate Cert
 
-                X509Certificate2 immediateCert = myChain.ChainElements[myChain.ChainElements.Count - 2].Certificate;
+                X509Certificate2 intermediateCert = myChain.ChainElements[myChain.ChainElements.Count - 2].Certificate;
 
                 // With exactly three elements, index 1 is the intermediate; the name test is a
                 // substring match on the subject's distinguished name.
-                if (immediateCert.SubjectName.Name.Contains("Sample Client Autoupdate Signer"))
+                if (intermediateCert.SubjectName.Name.Contains("Sample Client Autoupdate Signer"))
                 {
                     X509Certificate2 rootCert = myChain.ChainElements[myChain.ChainElements.Count - 1].Certificate;
 
                     // Certificate Pinning against the RootCA
                     // public key hash
 
-                    string magicHashVal = generateMagichash(Convert.ToBase64String(rootCert.PublicKey.EncodedKeyValue.RawData), Convert.ToBase64String(rootCert.PublicKey.EncodedParameters.RawData));
+                    string rootKeyHash = generateRootKeyHash(Convert.ToBase64String(rootCert.PublicKey.EncodedKeyValue.RawData), Convert.ToBase64String(rootCert.PublicKey.EncodedParameters.RawData));
 
                     // The pinned value is the Base64 SHA-256 of the root key bytes and parameters
                     // joined around a fixed salt, so any change to the salt, the encoding or the
                     // join order changes every hash.
-                    if (magicHashVal == easterEgg1)
+                    if (rootKeyHash == pinnedRootKeyHash)
                     {
                         // Date check for the Certificates
 
