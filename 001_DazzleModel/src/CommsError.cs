@@ -36,13 +36,10 @@ namespace Dazzle.Model
             ShowAsCouldNotContactStore = showAsCouldNotContactStore;
         }
 
-        /// <summary>
-        /// genProblem sets IsSessionLimitExceeded, not any general error flag.
-        /// </summary>
-        public CommsError(object site, string msg, bool genProblem, CredentialsFailure credentialsFailure)
+        public CommsError(object site, string msg, bool isSessionLimitExceeded, CredentialsFailure credentialsFailure)
             : this(site, msg, credentialsFailure, null)
         {
-            IsSessionLimitExceeded = genProblem;
+            IsSessionLimitExceeded = isSessionLimitExceeded;
         }
         public CommsError(object site, string msg, CredentialsFailure credsProblem, Exception innerException)
             : base(msg, innerException)

@@ -139,14 +139,14 @@ namespace Dazzle.Model
             public static string GetRegKey64(UIntPtr inHive, String inKeyName, String inPropertyName)
             {
                 //64bit registry key  
-                return GetRegKey64(inHive, inKeyName, RegSAM.WOW64_64Key, inPropertyName);
+                return GetRegKey(inHive, inKeyName, RegSAM.WOW64_64Key, inPropertyName);
             }
             public static string GetRegKey32(UIntPtr inHive, String inKeyName, String inPropertyName)
             {
                 //32bit registry key  
-                return GetRegKey64(inHive, inKeyName, RegSAM.WOW64_32Key, inPropertyName);
+                return GetRegKey(inHive, inKeyName, RegSAM.WOW64_32Key, inPropertyName);
             }
-            public static string GetRegKey64(UIntPtr inHive, string inKeyName, RegSAM in32or64key, string inPropertyName)
+            public static string GetRegKey(UIntPtr inHive, string inKeyName, RegSAM in32or64key, string inPropertyName)
             {
                 int hkey = 0;
                 try
@@ -162,13 +162,12 @@ namespace Dazzle.Model
                     uint lpType = 0;
                     // Buffer and size are both 1024; a longer value is not returned.
                     uint lpcbData = 1024;
-                    StringBuilder AgeBuffer = new StringBuilder(1024);
+                    StringBuilder valueBuffer = new StringBuilder(1024);
                     // The result code is ignored; a missing value gives whatever the buffer holds,
                     // often an empty string.
-                    RegQueryValueEx(hkey, inPropertyName, 0, ref lpType, AgeBuffer, ref lpcbData);
+                    RegQueryValueEx(hkey, inPropertyName, 0, ref lpType, valueBuffer, ref lpcbData);
 
-                    string Age = AgeBuffer.ToString();
-                    return Age;
+                    return valueBuffer.ToString();
                 }
                 finally
                 {

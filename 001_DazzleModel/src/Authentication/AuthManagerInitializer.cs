@@ -278,15 +278,15 @@ namespace Dazzle.Model.Authentication
             string     createConnectionRetries      = null;
             string     createConnectionRetryDelay   = null;
             uint       createConnectionRetry        = 24;
-            uint       createConnectionRetryDelayMs = 15;
+            uint       createConnectionRetryDelaySeconds = 15;
 
             try
             {
-                using (var dazzleRegistyHKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Obrotro\\Dazzle"))
+                using (var dazzleRegistryHKLM = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Obrotro\\Dazzle"))
                 {
-                    if (dazzleRegistyHKLM != null)
+                    if (dazzleRegistryHKLM != null)
                     {
-                        createConnectionRetries = (string)dazzleRegistyHKLM.GetValue("AuthManagerCreateConnectionRetries", null);
+                        createConnectionRetries = (string)dazzleRegistryHKLM.GetValue("AuthManagerCreateConnectionRetries", null);
 
                         if (createConnectionRetries != null)
                         {
@@ -300,11 +300,11 @@ namespace Dazzle.Model.Authentication
                         // a retry count of 0 no sleep ever happens, so the delay does not matter.
                         if (createConnectionRetry != 0)
                         {
-                            createConnectionRetryDelay = (string)dazzleRegistyHKLM.GetValue("AuthManagerCreateConnectionRetryDelaySeconds", null);
+                            createConnectionRetryDelay = (string)dazzleRegistryHKLM.GetValue("AuthManagerCreateConnectionRetryDelaySeconds", null);
 
                             if (createConnectionRetryDelay != null)
                             {
-                                createConnectionRetryDelayMs = uint.Parse(createConnectionRetryDelay);
+                                createConnectionRetryDelaySeconds = uint.Parse(createConnectionRetryDelay);
                             }
                         }
                     }
@@ -315,7 +315,7 @@ namespace Dazzle.Model.Authentication
                 Tracer.AuthMan.Error(ex, "ERROR.  Accessing AuthManagerCreateConnectionRetries registry key.");
             }
 
-            Tracer.AuthMan.Trace($"AuthManager retries: {createConnectionRetry.ToString()}. Seconds delay between retries: {createConnectionRetryDelayMs.ToString()}.");
+            Tracer.AuthMan.Trace($"AuthManager retries: {createConnectionRetry.ToString()}. Seconds delay between retries: {createConnectionRetryDelaySeconds.ToString()}.");
 
             // Runs 1 + createConnectionRetry attempts, so a retry count of 0 still makes one
             // attempt; with the defaults that is 25 attempts.
@@ -339,10 +339,9 @@ namespace Dazzle.Model.Authentication
                 // has failed.
                 if (i < createConnectionRetry)
                 {
-                    // The delay value is multiplied by 1000, so it is read as seconds despite the
-                    // "Ms" in its name; with the default 15 that is 15 s between attempts, up to
-                    // 24 × 15 = 360 s of blocking before giving up.
-                    System.Threading.Thread.Sleep((int)createConnectionRetryDelayMs * 1000);
+                    // With the default 15 that is 15 s between attempts, up to 24 × 15 = 360 s of
+                    // blocking before giving up.
+                    System.Threading.Thread.Sleep((int)createConnectionRetryDelaySeconds * 1000);
                 }
             }
 
