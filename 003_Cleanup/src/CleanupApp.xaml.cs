@@ -5,7 +5,6 @@ namespace Cleanup
   using System.Diagnostics;
   using System.Linq;
   using System.Windows;
-  using System.Windows;
   using Dazzle;
 
   ///
@@ -102,7 +101,7 @@ namespace Cleanup
       }
       catch (Exception ex)
       {
-        Dazzle.DB.Tracer.CleanUp.Error(ex, "procssing -once");
+        Dazzle.DB.Tracer.CleanUp.Error(ex, "processing -once");
       }
 
       bool doRestart = !e.Args.Contains("-noRestart");

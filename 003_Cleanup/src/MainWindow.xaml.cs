@@ -80,7 +80,7 @@ namespace Cleanup
       source.AddHook(new HwndSourceHook(WndProc));
     }
 
-    public IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr iParam, ref bool handled)
+    public IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
       // The message is registered under the same name App posts, so both processes get the same
       // id.

@@ -68,7 +68,7 @@ namespace Cleanup
         /// Delete a value from HKCU
         /// </summary>
         /// <param name="key">key to delete</param>
-        /// <param name="valuename">valueame</param>
+        /// <param name="valuename">value name</param>
         internal static void DeleteHKCUValue(string key, string valuename)
         {
             using (RegistryKey cuKey = Registry.CurrentUser.OpenSubKey(key, true))
@@ -207,7 +207,7 @@ namespace Cleanup
                 }
                 catch (Exception E)
                 {
-                    Tracer.CleanUp.Error(E, "Scrub5");
+                    Tracer.CleanUp.Error(E, "Error scrubbing sub directories in {0} (ignore)", dir);
                 }
                 // When a kept directory lies below, this directory is not deleted, so only its
                 // other contents are removed.

@@ -26,7 +26,7 @@ namespace Cleanup
 
         static void CleanFTAByPrefix(string prefix)
         {
-            var instaaller = new Dazzle.Install.Installer();
+            var installer = new Dazzle.Install.Installer();
 
             var allProgIds = InstallUtils.ScanRegistryForDefaultFTAs();
             // For each default-FTA progid, the choice value is dropped first and then the
@@ -39,7 +39,7 @@ namespace Cleanup
                 {
                     RegUtils.DeleteHKCUValue($@"Software\Classes\{progid}", "DazzleFTAChoice");
 
-                    instaaller.RemoveFileTypeAssociationByPrefix(progid, prefix);
+                    installer.RemoveFileTypeAssociationByPrefix(progid, prefix);
                 }
                 catch (Exception ex)
                 {
@@ -95,8 +95,8 @@ namespace Cleanup
             {
                 using (Tracer.CleanUp.Block("CleanPrograms"))
                 {
-                    IList<string> allprogsrid = new List<string>();
-                    IList<string> allprogsreg = new List<string>();
+                    IList<string> allProgramRids = new List<string>();
+                    IList<string> allProgramRegPaths = new List<string>();
 
                     using (RegistryKey allPrograms = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true))
                     {
@@ -112,24 +112,24 @@ namespace Cleanup
                                         Tracer.CleanUp.Trace("Failed to open key {0}, ignore", subkey);
                                         continue;
                                     }
-                                    object oldv = subkeyreg.GetValue("ObrotroID");
-                                    if (oldv != null)
+                                    object idValue = subkeyreg.GetValue("ObrotroID");
+                                    if (idValue != null)
                                     {
-                                        string sv2 = (string)oldv;
-                                        Tracer.CleanUp.Trace("Found app {0}", sv2);
+                                        string appId = (string)idValue;
+                                        Tracer.CleanUp.Trace("Found app {0}", appId);
                                         Tracer.CleanUp.Trace(" add to cleanup list");
                                         // The full key name, including the root, goes into
-                                        // allprogsrid. It is what gets passed as the app
+                                        // allProgramRids. It is what gets passed as the app
                                         // identifier to the rade delete call and to LocalResource,
                                         // not the ObrotroID value that was just read.
-                                        allprogsrid.Add(subkeyreg.Name);
+                                        allProgramRids.Add(subkeyreg.Name);
                                         // Strips the "HKEY_CURRENT_USER\" prefix (root name length
                                         // plus the backslash) to get a path relative to HKCU. For
                                         // example, "HKEY_CURRENT_USER\Software\X" becomes
-                                        // "Software\X". allprogsrid and allprogsreg are always
+                                        // "Software\X". allProgramRids and allProgramRegPaths are always
                                         // appended together, so index i refers to the same app in
                                         // both lists.
-                                        allprogsreg.Add(subkeyreg.Name.Substring(Registry.CurrentUser.Name.Length + 1));
+                                        allProgramRegPaths.Add(subkeyreg.Name.Substring(Registry.CurrentUser.Name.Length + 1));
                                     }
                                 }
                             }
@@ -151,32 +151,32 @@ namespace Cleanup
                                         Tracer.CleanUp.Trace("Failed to open key {0}, ignore", subkey);
                                         continue;
                                     }
-                                    object oldv = subkeyreg.GetValue("ObrotroID");
-                                    if (oldv != null)
+                                    object idValue = subkeyreg.GetValue("ObrotroID");
+                                    if (idValue != null)
                                     {
-                                        string sv2 = (string)oldv;
-                                        Tracer.CleanUp.Trace("Found app {0}", sv2);
+                                        string appId = (string)idValue;
+                                        Tracer.CleanUp.Trace("Found app {0}", appId);
                                         Tracer.CleanUp.Trace(" add to cleanup list");
-                                        allprogsrid.Add(subkeyreg.Name);
-                                        allprogsreg.Add(subkeyreg.Name.Substring(Registry.CurrentUser.Name.Length + 1));
+                                        allProgramRids.Add(subkeyreg.Name);
+                                        allProgramRegPaths.Add(subkeyreg.Name.Substring(Registry.CurrentUser.Name.Length + 1));
                                     }
                                 }
                             }
                         }
                     }
                     // Rade packages are removed before the generic uninstall loop. This relies on
-                    // allprogsreg and allprogsrid staying index-aligned.
+                    // allProgramRegPaths and allProgramRids staying index-aligned.
                     Control.RunBlock("rade", "Remove rade app packages", () =>
                     {
-                        for (int i = 0; i < allprogsreg.Count; i++)
+                        for (int i = 0; i < allProgramRegPaths.Count; i++)
                         {
-                            bool israde = Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(allprogsreg[i]);
+                            bool israde = Dazzle.Install.Env.Installer.GetRadeDeployApp_ByReg(allProgramRegPaths[i]);
 
                             if (israde)
                             {
                                 try
                                 {
-                                    RadePnaDLL.RadePNA_OfflineAppDelete(allprogsrid[i]);
+                                    RadePnaDLL.RadePNA_OfflineAppDelete(allProgramRids[i]);
                                 }
                                 catch (Exception ex)
                                 {
@@ -192,19 +192,19 @@ namespace Cleanup
                     // in this method.
                     Config.ConfigMgrSupportEnabled = false;
 
-                    for (int i = 0; i < allprogsreg.Count; i++)
+                    for (int i = 0; i < allProgramRegPaths.Count; i++)
                     {
                         try
                         {
                             // Builds a minimal subscribed resource with placeholder name and
                             // description. Only the id and the registry path carry information
                             // into InstallAPI.Uninstall.
-                            var app = new LocalResource(null, allprogsrid[i], SubscriptionState.Subscribed, "name", "desc", null, null, allprogsreg[i], null, false, false, null);
+                            var app = new LocalResource(null, allProgramRids[i], SubscriptionState.Subscribed, "name", "desc", null, null, allProgramRegPaths[i], null, false, false, null);
                             InstallAPI.Uninstall(app);
                         }
                         catch (Exception ex)
                         {
-                            Tracer.CleanUp.Error(ex, "Error uninstalling {0}", allprogsreg[i]);
+                            Tracer.CleanUp.Error(ex, "Error uninstalling {0}", allProgramRegPaths[i]);
                         }
                     }
 
@@ -332,8 +332,8 @@ namespace Cleanup
                                     continue;
                                 }
 
-                                object oldv = subkeyreg.GetValue("ObrotroID");
-                                isObrotroApp = (!string.IsNullOrEmpty((string)oldv));
+                                object idValue = subkeyreg.GetValue("ObrotroID");
+                                isObrotroApp = (!string.IsNullOrEmpty((string)idValue));
                             }
 
                             if (isObrotroApp)
@@ -411,32 +411,32 @@ namespace Cleanup
 
         static void CleanupStartupGroup(IList<string> filesToDelete)
         {
-            string schersDir = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
-            var startupGroup = Shortcuts.GetShortcuts(schersDir, SearchOption.TopDirectoryOnly);
+            string startupDir = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
+            var startupGroup = Shortcuts.GetShortcuts(startupDir, SearchOption.TopDirectoryOnly);
 
             string cwa = Utils.ExpandEnvironmentVariables(@"%LOCALAPPDATA%\Obrotro\SelfService\Program Files");
 
-            string sspClnx86 = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}\Obrotro\SelfServicePlugin";
+            string sspPluginDir = $@"{Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)}\Obrotro\SelfServicePlugin";
             // Derives the 32-bit path by string replacement. If ProgramFiles already is the x86
             // folder, this yields "Program Files (x86) (x86)", which simply never matches.
-            string sspClnx64 = sspClnx86.Replace("Program Files", "Program Files (x86)");
+            string sspPluginDirX86 = sspPluginDir.Replace("Program Files", "Program Files (x86)");
 
-            IList<string> anthemDirs = new[] { Config.AnthemInstallDirectory, cwa, sspClnx86, sspClnx64 };
+            IList<string> anthemDirs = new[] { Config.AnthemInstallDirectory, cwa, sspPluginDir, sspPluginDirX86 };
             foreach (var shortcut in startupGroup)
             {
-                string tp = shortcut.TargetPath;
-                if (string.IsNullOrEmpty(tp))
+                string targetPath = shortcut.TargetPath;
+                if (string.IsNullOrEmpty(targetPath))
                     continue;
 
-                tp = Utils.ExpandEnvironmentVariables(tp);
-                string tpDir = Path.GetDirectoryName(tp);
-                string tpFn = Path.GetFileName(tp);
+                targetPath = Utils.ExpandEnvironmentVariables(targetPath);
+                string targetDir = Path.GetDirectoryName(targetPath);
+                string targetFileName = Path.GetFileName(targetPath);
 
                 // A shortcut matches only if it both lives in one of these directories and targets
                 // selfserviceplugin.exe. Other startup items pointing into the same directories
                 // are kept.
-                if (anthemDirs.Contains(tpDir, StringComparer.OrdinalIgnoreCase)
-                    && tpFn.Equals("selfserviceplugin.exe", StringComparison.OrdinalIgnoreCase))
+                if (anthemDirs.Contains(targetDir, StringComparer.OrdinalIgnoreCase)
+                    && targetFileName.Equals("selfserviceplugin.exe", StringComparison.OrdinalIgnoreCase))
                 {
                     filesToDelete.Add(shortcut.Location);
                 }
@@ -447,20 +447,18 @@ namespace Cleanup
 
         static IEnumerable<IShortcut> ListAllShortcutsForPotentialRemoval()
         {
-            // Despite the variable name, SpecialFolder.StartMenu is the current user's start menu.
             // The common start menu is not scanned here.
-            string alluserstartmenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
-            string roamingquicklanuch = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Internet Explorer\Quick Launch");
-            string dsk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string userStartMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
+            string roamingQuickLaunch = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Internet Explorer\Quick Launch");
+            string desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
-            var startmenu = Shortcuts.GetShortcuts(alluserstartmenu, SearchOption.AllDirectories);
-            var quicklaunch = Shortcuts.GetShortcuts(roamingquicklanuch, SearchOption.AllDirectories);
-            var desktop = Shortcuts.GetShortcuts(dsk, SearchOption.AllDirectories);
+            var startmenu = Shortcuts.GetShortcuts(userStartMenu, SearchOption.AllDirectories);
+            var quicklaunch = Shortcuts.GetShortcuts(roamingQuickLaunch, SearchOption.AllDirectories);
+            var desktop = Shortcuts.GetShortcuts(desktopDir, SearchOption.AllDirectories);
 
             // The sequence is lazy. Each GetShortcuts result is enumerated only when the caller
             // iterates.
-            var all = startmenu.Concat(quicklaunch).Concat(desktop);
-            return all;
+            return startmenu.Concat(quicklaunch).Concat(desktop);
         }
 
         public static void RemoveLegacyFiles()
@@ -550,9 +548,8 @@ namespace Cleanup
                     }
                     else
                     {
-                        object o = k.GetValue(v);
-                        string osv = o as string;
-                        if (osv != null && osv.ToLower().Contains("dazzle"))
+                        string stringValue = k.GetValue(v) as string;
+                        if (stringValue != null && stringValue.ToLower().Contains("dazzle"))
                         {
                             Console.Out.WriteLine("- Remove " + k.Name + "\\" + v);
 
@@ -667,14 +664,14 @@ namespace Cleanup
                 // defensive cleanup: reset configuration to reg keys defualt
                 Control.RunBlock("icaconf", "IcaConf to reset configuration", () =>
                 {
-                    string ExePath = GetIcaConfPath();
+                    string exePath = GetIcaConfPath();
 
-                    if (!System.IO.File.Exists(ExePath))
+                    if (!System.IO.File.Exists(exePath))
                         return; // just skip the step
 
                     // Resets the ICA configuration to its registry defaults. The redirected output
                     // is read and dropped, so a child that writes a lot cannot block on a full pipe.
-                    ProcessStartInfo psi = new ProcessStartInfo(ExePath, "import --replace -f -all Configuration");
+                    ProcessStartInfo psi = new ProcessStartInfo(exePath, "import --replace -f -all Configuration");
                     psi.CreateNoWindow = true;
                     psi.RedirectStandardOutput = true;
                     psi.RedirectStandardError = true;
@@ -763,7 +760,7 @@ namespace Cleanup
             }
             catch (Exception ex)
             {
-                Tracer.CleanUp.Error(ex, "Trying to exit receier cleanly");
+                Tracer.CleanUp.Error(ex, "Trying to exit receiver cleanly");
             }
         }
 
@@ -775,13 +772,13 @@ namespace Cleanup
 
                 // Only processes in this session are matched, so other users' sessions on the same
                 // machine are not affected.
-                int sessid = Process.GetCurrentProcess().SessionId;
+                int sessionId = Process.GetCurrentProcess().SessionId;
 
                 
 
-                IList<System.Diagnostics.Process> cmdproc = new List<System.Diagnostics.Process>();
+                IList<System.Diagnostics.Process> sessionProcesses = new List<System.Diagnostics.Process>();
 
-                string[] processnames = new[] {
+                string[] processNames = new[] {
                                 "AuthManSvr",
                                 "SelfService",
                                  "SelfServicePlugin",
@@ -796,25 +793,25 @@ namespace Cleanup
 
                 for (int i = 0; i < processes.Length; i++)
                 {
-                    if (processes[i].SessionId == sessid)
+                    if (processes[i].SessionId == sessionId)
                     {
-                        foreach (var n in processnames)
+                        foreach (var n in processNames)
                         {
                             // Names are matched exactly and case-sensitively, without the ".exe"
                             // extension.
                             if (processes[i].ProcessName == n)
                             {
-                                cmdproc.Add(processes[i]);
+                                sessionProcesses.Add(processes[i]);
                             }
                         }
                     }
                 }
                 // Receiver is killed first, likely so it cannot restart the others. Its entry is
                 // then visited again in the loop, where HasExited prevents a second kill.
-                KillProcessByName(cmdproc, "Receiver");
-                foreach (var n in processnames)
+                KillProcessByName(sessionProcesses, "Receiver");
+                foreach (var n in processNames)
                 {
-                    KillProcessByName(cmdproc, n);
+                    KillProcessByName(sessionProcesses, n);
                 }
             }
             catch (Exception ex)
@@ -847,18 +844,18 @@ namespace Cleanup
 
         public static void RestartSSP()
         {
-            string ePath = Path.Combine(Config.AnthemInstallDirectory, "SelfService.exe");
+            string exePath = Path.Combine(Config.AnthemInstallDirectory, "SelfService.exe");
             try
             {
                 // For the web variant, the client is started straight to the my-apps view.
                 if (Config.IsRxWeb)
-                    Process.Start(ePath, "-showMyApps");
+                    Process.Start(exePath, "-showMyApps");
                 else
-                    Process.Start(ePath);
+                    Process.Start(exePath);
             }
             catch
             {
-                Tracer.CleanUp.Error("Failed to start: " + ePath);
+                Tracer.CleanUp.Error("Failed to start: " + exePath);
             }
         }
 
