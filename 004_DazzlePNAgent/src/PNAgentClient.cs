@@ -374,9 +374,8 @@ namespace Dazzle.PNAgent
                     Tracer.PNA.Trace("loaded xml");
                     var appDataSets = dom.GetElementsByTagName("AppDataSet");
 
-                    foreach (XmlNode sibling in appDataSets)
+                    foreach (XmlElement appdataset in appDataSets)
                     {
-                        var appdataset = (XmlElement) sibling;
                         // A missing RadeLicenseType counts as "online" for every resource in this
                         // data set.
                         var radeOfflineMode = GetValueFromElement(appdataset, "RadeLicenseType");
@@ -388,10 +387,8 @@ namespace Dazzle.PNAgent
                         var appDatas = appdataset.GetElementsByTagName("AppData");
                         Tracer.PNA.Trace("got applist");
                         // <AppData type="Server">
-                        foreach (XmlNode sibling1 in appDatas)
+                        foreach (XmlElement appData in appDatas)
                         {
-                            var appData = (XmlElement) sibling1;
-
                             var resource = new PNAResource(this)
                                                {
                                                    RadeLicenseType = radeOfflineMode
@@ -484,7 +481,7 @@ namespace Dazzle.PNAgent
             return reply;
         }
 
-        internal void LaucnhMe(PNAResource r)
+        internal void LaunchMe(PNAResource r)
         {
 
         }
@@ -502,7 +499,7 @@ namespace Dazzle.PNAgent
         {
             InitFromConfigURL(!allowCredUI);
             
-            string reply1 = null;
+            string reply = null;
 
             string extraxml = (retryKey == null) ? "" : "<retryKey>" + retryKey + "</retryKey>\n";
 
@@ -555,7 +552,7 @@ namespace Dazzle.PNAgent
                 try
                 {
                     Tracer.PNA.Trace("Do Smartcard App Launch");
-                    reply1 =
+                    reply =
                         CredManager.SmartcardSendAndReceiver(launchURL_smartcard, reqString);
                 }
                 catch (Exception e)
@@ -565,11 +562,11 @@ namespace Dazzle.PNAgent
             }
             else
             {
-                reply1 = DoRequest(launchURL_integrated, launchURL_default, req1, req3, allowCredUI, isRequestForPreLaunch);
+                reply = DoRequest(launchURL_integrated, launchURL_default, req1, req3, allowCredUI, isRequestForPreLaunch);
             }
 
             url = bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString();
-            return reply1;
+            return reply;
         }
 
         /// <summary>
@@ -708,7 +705,7 @@ namespace Dazzle.PNAgent
                 }
                 else
                 {
-                    using (IAuthRequestContext authRequestContext = (IAuthRequestContext)PNAProviderFactory.AuthConnection.CreateRequestContext(url.ToString(), "PNA", AuthenticationFlags.None))
+                    using (IAuthRequestContext authRequestContext = PNAProviderFactory.AuthConnection.CreateRequestContext(url.ToString(), "PNA", AuthenticationFlags.None))
                     {
                         AuthenticationResult authResult = authRequestContext.Prepare();
                         // If authentication is not completed, no request is sent and "" is
@@ -721,9 +718,9 @@ namespace Dazzle.PNAgent
                                 if (isRequestForPreLaunch)
                                 {
                                     // Insert Prelaunch scope after credentials
-                                    int iIndexOfCredentials = Utils.IndexOfEnd(request, "<Credentials/>");
-                                    if (iIndexOfCredentials != -1)
-                                        request = request.Substring(0, iIndexOfCredentials) + "\n<ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie>" + request.Substring(iIndexOfCredentials);
+                                    int credentialsIndex = Utils.IndexOfEnd(request, "<Credentials/>");
+                                    if (credentialsIndex != -1)
+                                        request = request.Substring(0, credentialsIndex) + "\n<ClientCookie name='Scope' target=''>$PRELAUNCH$</ClientCookie>" + request.Substring(credentialsIndex);
                                 }
                                 request2.StringContent = request;
                             }
@@ -957,10 +954,10 @@ namespace Dazzle.PNAgent
                     // Starts with no logon methods; each recognised LogonMethod element adds its
                     // credential type.
                     CredentialType foundValidCredTypes = CredentialType.NoUser;
-                    XmlElement logon2 = GetChildByName(dom.DocumentElement, "Logon");
+                    XmlElement logon = GetChildByName(dom.DocumentElement, "Logon");
                     // GetChildByName returns null when there is no Logon element; dereferencing it
                     // throws, and the whole config is rejected.
-                    for (XmlNode n = logon2.FirstChild; n != null; n = n.NextSibling)
+                    for (XmlNode n = logon.FirstChild; n != null; n = n.NextSibling)
                     {
                         if (n is XmlElement)
                         {
@@ -1096,10 +1093,10 @@ namespace Dazzle.PNAgent
                             {
                                 // Opened with CreateSubKey, so the Properties key is created if it
                                 // does not exist.
-                                using (RegistryKey k2 = k.CreateSubKey("Properties"))
-                                if (k2 != null)
+                                using (RegistryKey properties = k.CreateSubKey("Properties"))
+                                if (properties != null)
                                 {
-                                    k2.SetValue("PutShortcutsInStartMenu", "true");
+                                    properties.SetValue("PutShortcutsInStartMenu", "true");
 
                                     if (!string.IsNullOrEmpty(rootFolder))
                                     {
@@ -1109,7 +1106,7 @@ namespace Dazzle.PNAgent
                                         rootFolder = ProviderSettings.EnsureDirectoryIsNotUnderStartup(rootFolder);
                                         if (!string.IsNullOrEmpty(rootFolder))
                                         {
-                                            k2.SetValue("StartMenuDir", rootFolder);
+                                            properties.SetValue("StartMenuDir", rootFolder);
                                         }
                                     }
                                 }
@@ -1125,10 +1122,10 @@ namespace Dazzle.PNAgent
                         {
                             if (k != null)
                             {
-                                using (RegistryKey k2 = k.CreateSubKey("properties"))
-                                if (k2 != null)
+                                using (RegistryKey properties = k.CreateSubKey("properties"))
+                                if (properties != null)
                                 {
-                                    k2.SetValue("PutShortcutsOnDesktop", "true");
+                                    properties.SetValue("PutShortcutsOnDesktop", "true");
                                 }
                             }
                         }
@@ -1161,13 +1158,13 @@ namespace Dazzle.PNAgent
                         {
                             if (k != null)
                             {
-                                using (RegistryKey k2 = k.CreateSubKey("properties"))
-                                if (k2 != null)
+                                using (RegistryKey properties = k.CreateSubKey("properties"))
+                                if (properties != null)
                                 {
                                     // Stored as the decimal text of the combined flags. The config
                                     // is then refreshed so the new mode takes effect without a
                                     // restart.
-                                    k2.SetValue("WSCReconnectMode", ((int)wscReconnectMode).ToString());
+                                    properties.SetValue("WSCReconnectMode", ((int)wscReconnectMode).ToString());
                                     Config.RefreshWorkspaceControlReconnectMode();
                                 }
                             }
@@ -1452,11 +1449,10 @@ namespace Dazzle.PNAgent
                 var appDatas = dom.GetElementsByTagName("AppData");
 
                 using (Tracer.PNA.Block("Process XML for applications"))
-                    foreach (XmlNode appData1 in appDatas)
+                    foreach (XmlElement appData in appDatas)
                     {
-                        var appData = (XmlElement) appData1;
-                        string inname = GetValueFromElement(appData, "InName");
-                        if (inname == r.IdWithinFarm)
+                        string inName = GetValueFromElement(appData, "InName");
+                        if (inName == r.IdWithinFarm)
                         {
                             ProcessXMLReplyForResource(appData, r, requiredDetails);
                         }
@@ -1957,22 +1953,22 @@ namespace Dazzle.PNAgent
                 }
 
                 Tracer.PNA.Trace("SessionList contains:");
-                foreach (var ses in sessions)
+                foreach (var session in sessions)
                 {
-                    Tracer.PNA.Trace("SessionId = {0}", ses.Id);
-                    Tracer.PNA.Trace("    inName = {0}", ses.inName);
-                    Tracer.PNA.Trace("    hostId = {0}", ses.hostId);
+                    Tracer.PNA.Trace("SessionId = {0}", session.Id);
+                    Tracer.PNA.Trace("    inName = {0}", session.inName);
+                    Tracer.PNA.Trace("    hostId = {0}", session.hostId);
                     try
                     {
                         // Sessions whose app may not be launched are skipped and not counted as
                         // failures.
-                        if (!mstate.PassthroughHelper.IsAppLaunchAllowed(ses.inName))
+                        if (!mstate.PassthroughHelper.IsAppLaunchAllowed(session.inName))
                         {
                             continue;
                         }
 
                         var url = "";
-                        var file = GetICAReconnectFile(ses, allowCredUi, out url, false);
+                        var file = GetICAReconnectFile(session, allowCredUi, out url, false);
 
                         var ourFile = "";
                         ICALaunchUtils.GenerateLaunchFile(file, "", ref ourFile);
@@ -2019,7 +2015,7 @@ namespace Dazzle.PNAgent
         /// </summary>
         public ReconnectStatus GetAvailableSessions(bool allowCredUi, SessionState sessionType, out IList<Session> sessions)
         {
-            var Sessions = new List<Session>();
+            var sessionList = new List<Session>();
 
             using (Tracer.PNA.Block("GetAvailableSessions"))
             {
@@ -2109,21 +2105,18 @@ namespace Dazzle.PNAgent
 
                         var appDataSets = dom.GetElementsByTagName("AppDataSet");
 
-                        foreach (XmlNode sibling in appDataSets)
+                        foreach (XmlElement appdataset in appDataSets)
                         {
-                            var appdataset = (XmlElement) sibling;
-
                             var appDatas = appdataset.GetElementsByTagName("AppData");
                             Tracer.PNA.Trace("got AppData");
                             // <AppData type="Server">
-                            foreach (XmlNode sibling1 in appDatas)
+                            foreach (XmlElement appData in appDatas)
                             {
-                                var appData = (XmlElement) sibling1;
                                 var sessionId = GetValueFromElement(appData, "SessionId");
                                 var inName = GetValueFromElement(appData, "InName");
                                 var hostId = GetValueFromElement(appData, "HostId");
-                                var ses = new Session(sessionId, inName, hostId);
-                                Sessions.Add(ses);
+                                var session = new Session(sessionId, inName, hostId);
+                                sessionList.Add(session);
                             }
                         }
 
@@ -2136,7 +2129,7 @@ namespace Dazzle.PNAgent
                 }
             }
 
-            sessions = Sessions;
+            sessions = sessionList;
 
             return ReconnectStatus.OK;
         }
@@ -2145,7 +2138,7 @@ namespace Dazzle.PNAgent
         {
             InitFromConfigURL(!allowCredUI);
             
-            string reply1 = null;
+            string reply = null;
 
             string req1 =
 @"<?xml version=""1.0"" encoding=""UTF-8""?>
@@ -2185,7 +2178,7 @@ namespace Dazzle.PNAgent
                 try
                 {
                     Tracer.PNA.Trace("Do Smartcard Launch");
-                    reply1 = CredManager.SmartcardSendAndReceiver(launchURL_smartcard, reqString);
+                    reply = CredManager.SmartcardSendAndReceiver(launchURL_smartcard, reqString);
                 }
                 catch (Exception e)
                 {
@@ -2194,11 +2187,11 @@ namespace Dazzle.PNAgent
             }
             else
             { 
-                reply1 = this.DoRequest(launchURL_integrated, launchURL_default, req1, req3, allowCredUI, isRequestForPreLaunch);
+                reply = this.DoRequest(launchURL_integrated, launchURL_default, req1, req3, allowCredUI, isRequestForPreLaunch);
             }
 
             // On error the server may return an HTML page instead of a valid reply.
-            if (reply1.StartsWith("<!DOCTYPE html"))
+            if (reply.StartsWith("<!DOCTYPE html"))
             {
                 throw new WebException("Unexpected invalid respose from the server. Content was HTML.");
             }
@@ -2208,9 +2201,9 @@ namespace Dazzle.PNAgent
             using (Tracer.PNA.Block("GetICAReconnectFile"))
             {
                 Tracer.PNA.Trace("Reply is:");
-                Tracer.PNA.Trace(reply1);
+                Tracer.PNA.Trace(reply);
             }
-            return reply1;
+            return reply;
         }
 
         protected override void ReInitSettings()
@@ -2323,8 +2316,7 @@ namespace Dazzle.PNAgent
 
                 PNADetails useValue = (PNADetails)SecondPart;
 
-                string frag = ResourceDetails[useValue]; // will throw on error
-                req += frag;
+                req += ResourceDetails[useValue]; // will throw on error
 
                 // Clearing the extracted bit ensures the loop ends after one pass per set flag.
                 allDetails &= ~SecondPart;
@@ -2406,13 +2398,13 @@ namespace Dazzle.PNAgent
                             r.StartmenuFolder = GetValueFromElement(settings, "AppInStartmenu");
 
                             //Info for desktop and startmenu
-                            XmlElement sdesktop = GetChildByName(settings, "AppOnDesktop");
-                            if (sdesktop != null)
-                                r.ShowOnDesktop = Convert.ToBoolean(sdesktop.GetAttribute("value"));
+                            XmlElement appOnDesktop = GetChildByName(settings, "AppOnDesktop");
+                            if (appOnDesktop != null)
+                                r.ShowOnDesktop = Convert.ToBoolean(appOnDesktop.GetAttribute("value"));
 
-                            XmlElement sstartmenu = GetChildByName(settings, "AppInStartmenu");
-                            if (sstartmenu != null)
-                                r.ShowOnStartmenu = Convert.ToBoolean(sstartmenu.GetAttribute("value"));
+                            XmlElement appInStartmenu = GetChildByName(settings, "AppInStartmenu");
+                            if (appInStartmenu != null)
+                                r.ShowOnStartmenu = Convert.ToBoolean(appInStartmenu.GetAttribute("value"));
 
                             // Description handling
 
@@ -2464,9 +2456,8 @@ namespace Dazzle.PNAgent
                             processedDetails |= PNADetails.RawIcon16 | PNADetails.RawIcon32 | PNADetails.RawIcon48;
                     }
 
-                    foreach (XmlNode sibling in e.GetElementsByTagName("IconData"))
+                    foreach (XmlElement iconEl in e.GetElementsByTagName("IconData"))
                     {
-                        var iconEl = (XmlElement) sibling;
                         string rawImage = iconEl.InnerText;
 
                         int size = int.Parse(iconEl.GetAttribute("size"));
@@ -2495,20 +2486,17 @@ namespace Dazzle.PNAgent
                         processedDetails |= PNADetails.Icon32 | PNADetails.RawIcon32 | PNADetails.LegacyIcon;
                     }
 
-                    foreach (XmlNode sibling in e.GetElementsByTagName("FileType"))
+                    foreach (XmlElement fileTypeElement in e.GetElementsByTagName("FileType"))
                     {
-                        var el1 = (XmlElement) sibling;
-
                         processedDetails |= PNADetails.FileTypes;
 
-                        string name = el1.GetAttribute("name");
-                        string description = GetValueFromElement(el1, "Description");
-                        string parameters = GetValueFromElement(el1, "Parameters");
+                        string name = fileTypeElement.GetAttribute("name");
+                        string description = GetValueFromElement(fileTypeElement, "Description");
+                        string parameters = GetValueFromElement(fileTypeElement, "Parameters");
                         var ft = new FileType(name, description, parameters);
-                        foreach (XmlNode sibling1 in el1.GetElementsByTagName("FileExtension"))
+                        foreach (XmlElement extensionElement in fileTypeElement.GetElementsByTagName("FileExtension"))
                         {
-                            var exN = (XmlElement) sibling1;
-                            var ex = new FileExtension(exN.InnerText);
+                            var ex = new FileExtension(extensionElement.InnerText);
                             ft.Extensions.Add(ex);
                         }
                         r.AddFileType(ft);

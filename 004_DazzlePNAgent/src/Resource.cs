@@ -47,32 +47,32 @@ namespace Dazzle.PNAgent
             {
                 if (IconThumb == null)
                     return null; // havent got the basic info yet
-                string textforhashing = FriendlyName + "-" + Description + "-" + ExtensionClientTypes + IconThumb + LaunchCommandLine;
-                textforhashing += contentAddress != null ? contentAddress : "";
-                textforhashing += PublishedCategories.Count == 0 ? "" : PublishedCategories[0];
+                string textForHashing = FriendlyName + "-" + Description + "-" + ExtensionClientTypes + IconThumb + LaunchCommandLine;
+                textForHashing += contentAddress != null ? contentAddress : "";
+                textForHashing += PublishedCategories.Count == 0 ? "" : PublishedCategories[0];
                 if (pnaclient.Settings.UseCategoryAsStartMenuPath)
-                    textforhashing += "SMCat";
+                    textForHashing += "SMCat";
                 if (pnaclient.Settings.UseCategoryAsDesktopPath)
-                    textforhashing += "DTCat";
+                    textForHashing += "DTCat";
                 if (pnaclient.Settings.UseDifferentPathsforStartmenuAndDesktop)
-                    textforhashing += "DifferentCat";
+                    textForHashing += "DifferentCat";
                 if (ShowOnDesktop || pnaclient.Settings.PutShortcutsOnDesktop)
-                    textforhashing += "ShowOnDesktop";
+                    textForHashing += "ShowOnDesktop";
                 if (Config.SearchAllFolderOnDesktop)
-                    textforhashing += "SearchAllFolderOnDesktop";
+                    textForHashing += "SearchAllFolderOnDesktop";
                 if (ShowOnStartmenu || pnaclient.Settings.PutShortcutsInStartMenu)
-                    textforhashing += "ShowOnStartmenu";
+                    textForHashing += "ShowOnStartmenu";
                 if (!string.IsNullOrEmpty(StartmenuFolder))
-                    textforhashing += StartmenuFolder;
+                    textForHashing += StartmenuFolder;
                 if (!string.IsNullOrEmpty(pnaclient.Settings.StartMenuRootUnderPrograms))
-                    textforhashing += pnaclient.Settings.StartMenuRootUnderPrograms;
+                    textForHashing += pnaclient.Settings.StartMenuRootUnderPrograms;
                 if (!string.IsNullOrEmpty(pnaclient.Settings.DesktopRoot))
-                    textforhashing += pnaclient.Settings.DesktopRoot;
+                    textForHashing += pnaclient.Settings.DesktopRoot;
                 bool useFTAs = fileTypes != null && fileTypes.Count > 0;
                 if (!Config.AlwaysUseStubs)
                 {
                     if (Config.DisableStubCreation || !useFTAs)
-                        textforhashing += "DontCreateStub";
+                        textForHashing += "DontCreateStub";
                 }
                 if (useFTAs)
                 {
@@ -82,9 +82,9 @@ namespace Dazzle.PNAgent
                             exts.Add(ext.Name);
                     exts.Sort();
                     foreach (string ext in exts)
-                        textforhashing = textforhashing + ext;
+                        textForHashing = textForHashing + ext;
                 }
-                _Thumbprint = Utils.BigHash(textforhashing);
+                _Thumbprint = Utils.BigHash(textForHashing);
             }
             return _Thumbprint;
         }
@@ -152,12 +152,12 @@ namespace Dazzle.PNAgent
             RadeLicenseType = Utils.GetChildByTagName(e, "RadeLicenseType").InnerText;
             RadeOfflineMode = Utils.GetChildByTagName(e, "RadeOfflineMode").InnerText;
             // icon thumb may be null
-            XmlElement it = Utils.GetChildByTagName(e, "ImageThumb");
-            IconThumb = it == null ? null : it.InnerText;
+            XmlElement imageThumb = Utils.GetChildByTagName(e, "ImageThumb");
+            IconThumb = imageThumb == null ? null : imageThumb.InnerText;
             // Some resources have an empty FileTypes element with no FTAs - this appears to mean they
             // want to prompt the user and are not expecting us to load it with the resource info
-            XmlElement eft = Utils.GetChildByTagName(e, "FileTypes");
-            if (eft != null)
+            XmlElement fileTypesElement = Utils.GetChildByTagName(e, "FileTypes");
+            if (fileTypesElement != null)
             {
                 NoteDetailsGot(PNADetails.FileTypes);
                 if (fileTypes == null)
@@ -195,12 +195,12 @@ namespace Dazzle.PNAgent
                 if (FileTypes != null)
                     foreach (FileType ft in FileTypes)
                     {
-                        XmlElement eftta = Utils.AppendChild(fta, "FTA");
-                        Utils.AppendChild(eftta, "Name").InnerText = ft.Name;
-                        Utils.AppendChild(eftta, "Description").InnerText = ft.Description;
-                        Utils.AppendChild(eftta, "Parameters").InnerText = ft.Parameters;
+                        XmlElement ftaElement = Utils.AppendChild(fta, "FTA");
+                        Utils.AppendChild(ftaElement, "Name").InnerText = ft.Name;
+                        Utils.AppendChild(ftaElement, "Description").InnerText = ft.Description;
+                        Utils.AppendChild(ftaElement, "Parameters").InnerText = ft.Parameters;
                         foreach (FileExtension extension in ft.Extensions)
-                            Utils.AppendChild(eftta, "Ext").InnerText = extension.Name;
+                            Utils.AppendChild(ftaElement, "Ext").InnerText = extension.Name;
                     }
             }
         }
@@ -260,16 +260,16 @@ namespace Dazzle.PNAgent
                         Utils.UpdateUserAgent(req, false);
                         using (WebResponse resp = req.GetResponse())
                         {
-                            Stream ices = resp.GetResponseStream();
+                            Stream responseStream = resp.GetResponseStream();
                             byte[] buf = new byte[65536];
                             while (true)
                             {
-                                int nread = ices.Read(buf, 0, buf.Length);
+                                int nread = responseStream.Read(buf, 0, buf.Length);
                                 if (nread == 0)
                                     break;
                                 output.Write(buf, 0, nread);
                             }
-                            ices.Close();
+                            responseStream.Close();
                             return true;
                         }
                     }
@@ -301,20 +301,20 @@ namespace Dazzle.PNAgent
                                 ico.Save(output);
                         return true;
                     }
-                    catch (Exception e) { Tracer.PNA.Error(e, "error genering icon from single image "); }
+                    catch (Exception e) { Tracer.PNA.Error(e, "error generating icon from single image "); }
                 }
                 return false;
             }
             else
             {
-                IList<IconWriter.IconInfo> iis = new List<IconWriter.IconInfo>();
+                IList<IconWriter.IconInfo> iconInfos = new List<IconWriter.IconInfo>();
                 if (!string.IsNullOrEmpty(_Icon16))
-                    iis.Add(new IconWriter.IconInfo(_Icon16, 16, 32, "raw"));
+                    iconInfos.Add(new IconWriter.IconInfo(_Icon16, 16, 32, "raw"));
                 if (!string.IsNullOrEmpty(_Icon32))
-                    iis.Add(new IconWriter.IconInfo(_Icon32, 32, 32, "raw"));
+                    iconInfos.Add(new IconWriter.IconInfo(_Icon32, 32, 32, "raw"));
                 if (!string.IsNullOrEmpty(_Icon48))
-                    iis.Add(new IconWriter.IconInfo(_Icon48, 48, 32, "raw"));
-                IconWriter.SaveMultipleIcons(output, iis);
+                    iconInfos.Add(new IconWriter.IconInfo(_Icon48, 48, 32, "raw"));
+                IconWriter.SaveMultipleIcons(output, iconInfos);
                 return true;
             }
         }
@@ -392,11 +392,11 @@ namespace Dazzle.PNAgent
         }
 
         IList<FileType> FileTypes { get { return fileTypes; } }
-        internal void set_FriendlyName(string value) { FriendlyName = value; }
-        internal void set_Description(string description) { Description = description; }
-        internal void set_ShowOnDesktop(bool showondesktop) { ShowOnDesktop = showondesktop; }
-        internal void set_ShowOnStartmenu(bool showonstartmenu) { ShowOnStartmenu = showonstartmenu; }
-        internal void set_StartmenuFolder(string startmenufolder) { StartmenuFolder = startmenufolder; }
+        internal void SetFriendlyName(string value) { FriendlyName = value; }
+        internal void SetDescription(string description) { Description = description; }
+        internal void SetShowOnDesktop(bool showondesktop) { ShowOnDesktop = showondesktop; }
+        internal void SetShowOnStartmenu(bool showonstartmenu) { ShowOnStartmenu = showonstartmenu; }
+        internal void SetStartmenuFolder(string startmenufolder) { StartmenuFolder = startmenufolder; }
 
 
         internal void NoteCheckedOnNetwork(PNADetails requestedDetails)
