@@ -64,7 +64,7 @@ namespace Dazzle.PNAgent
         private ChangePasswordMethod changePasswordMethod;
 
         private Uri configURL;
-        private ConfigMode ReadConfigURL;
+        private ConfigMode configReadMode;
 
         private CredentialType AllowedCredTypes;
         private string farmName;
@@ -84,7 +84,7 @@ namespace Dazzle.PNAgent
         private bool allowSSO;
         private bool bSmartcardLogon;
         private ICredManager _cred;
-        private string __lastConfigText;
+        private string lastConfigText;
         private static System.Collections.Generic.Dictionary<PNADetails, string> ResourceDetails;
         private static readonly IEnumerable<string> recommendedKeywords = new [] {"Recommended", "Featured" };
         private string configuredByAdministrator;
@@ -282,14 +282,14 @@ namespace Dazzle.PNAgent
                     // The smartcard request carries the first IPv4 address. It stays "" if there
                     // is none.
                     string ip = "";
-                    var hostname = Dns.GetHostEntry(Dns.GetHostName());
-                    if (hostname != null)
+                    var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+                    if (hostEntry != null)
                     {
-                        for (int i = 0; i < hostname.AddressList.Length; i++)
+                        for (int i = 0; i < hostEntry.AddressList.Length; i++)
                         {
-                            if (hostname.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
+                            if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
                             {
-                                ip = hostname.AddressList[i].ToString();
+                                ip = hostEntry.AddressList[i].ToString();
                                 break;
                             }
                         }
@@ -520,14 +520,14 @@ namespace Dazzle.PNAgent
             if (bSmartcardLogon)
             {
                 string ip = "";
-                var hostname = Dns.GetHostEntry(Dns.GetHostName());
-                if (hostname != null)
+                var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+                if (hostEntry != null)
                 {
-                    for (int i = 0; i < hostname.AddressList.Length; i++)
+                    for (int i = 0; i < hostEntry.AddressList.Length; i++)
                     {
-                        if (hostname.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
+                        if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
                         {
-                            ip = hostname.AddressList[i].ToString();
+                            ip = hostEntry.AddressList[i].ToString();
                             break;
                         }
                     }
@@ -858,7 +858,7 @@ namespace Dazzle.PNAgent
             // interactive call) and the current config did not come from the network. So config
             // read from the cache is replaced by a network copy the first time an interactive call
             // is made.
-            if ((allowCache && ReadConfigURL == ConfigMode.None) || (!allowCache && ReadConfigURL != ConfigMode.Network))
+            if ((allowCache && configReadMode == ConfigMode.None) || (!allowCache && configReadMode != ConfigMode.Network))
             {
                 using (Tracer.PNA.Block("InitFromConfigXML for {0}", FriendlyName))
                 {
@@ -896,7 +896,7 @@ namespace Dazzle.PNAgent
                     }
                     catch (Exception e)
                     {
-                        // Download or parse errors are only logged. ReadConfigURL then keeps its
+                        // Download or parse errors are only logged. configReadMode then keeps its
                         // old mode, so the next call tries again.
                         Tracer.PNA.NetworkError(e, "Error during init");
                     }
@@ -1174,7 +1174,7 @@ namespace Dazzle.PNAgent
                     ReInitSettings();
 
                     // The mode is recorded only after all of the parsing above has succeeded.
-                    ReadConfigURL = mode;
+                    configReadMode = mode;
                     if (mode == ConfigMode.Network)
                     {
                         try
@@ -1230,11 +1230,11 @@ namespace Dazzle.PNAgent
                 {
                     // The config is reprocessed when its text differs from the last text handled,
                     // or when either is null.
-                    if (config == null || __lastConfigText == null || config != __lastConfigText)
+                    if (config == null || lastConfigText == null || config != lastConfigText)
                     {
-                        __lastConfigText = config;
+                        lastConfigText = config;
                         // Once config has been read, it is re-parsed in place.
-                        if (this.ReadConfigURL != ConfigMode.None)
+                        if (this.configReadMode != ConfigMode.None)
                         {
                             this.InitFromConfigXML(config, ConfigMode.Network);
                         }
@@ -1843,7 +1843,7 @@ namespace Dazzle.PNAgent
                 {
                     configURL = newClient.configURL;
                     NotifyPropertyChanged("ConfigURL");
-                    ReadConfigURL = ConfigMode.None;
+                    configReadMode = ConfigMode.None;
                     authenticationConfigChange = true;
                 }
 
