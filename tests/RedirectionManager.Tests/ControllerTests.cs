@@ -372,9 +372,9 @@ public class AccessManagerTests
                 return true;
             })));
             var read = (AccessSettings)file.RetrieveSettings();
-            Assert.Equal(AccessSettings.icoSecuritySetting.Read_Write, read.securitySetting);
+            Assert.Equal(AccessSettings.SecurityLevel.Read_Write, read.securitySetting);
             Assert.True(read.Remember);
-            Assert.False(read.AllowPerisit);
+            Assert.False(read.AllowPersist);
             Assert.Equal(Host.Session, askedFor);
             Assert.True(file.StoreSettings(new AccessSettings(0x2)));
             Assert.Equal(0x2, stored);
@@ -413,19 +413,19 @@ public class AccessManagerTests
         var all = new AccessSettings(0x4 | 0x8 | 0x10 | 0x2);
         Assert.True(all.Remember);
         Assert.False(all.Enabled);
-        Assert.False(all.AllowPerisit);
-        Assert.Equal(AccessSettings.icoSecuritySetting.Read_Write, all.securitySetting);
+        Assert.False(all.AllowPersist);
+        Assert.Equal(AccessSettings.SecurityLevel.Read_Write, all.securitySetting);
         Assert.Equal(0x4 | 0x2, all.GetAbsoluteValue());
 
         var none = new AccessSettings(0);
         Assert.False(none.Remember);
         Assert.True(none.Enabled);
-        Assert.True(none.AllowPerisit);
-        Assert.Equal(AccessSettings.icoSecuritySetting.Prompt, none.securitySetting);
+        Assert.True(none.AllowPersist);
+        Assert.Equal(AccessSettings.SecurityLevel.Prompt, none.securitySetting);
         Assert.Equal(0, none.GetAbsoluteValue());
 
-        Assert.Equal(AccessSettings.icoSecuritySetting.Read, new AccessSettings(1).securitySetting);
-        Assert.Equal(AccessSettings.icoSecuritySetting.None, new AccessSettings(3).securitySetting);
+        Assert.Equal(AccessSettings.SecurityLevel.Read, new AccessSettings(1).securitySetting);
+        Assert.Equal(AccessSettings.SecurityLevel.None, new AccessSettings(3).securitySetting);
         Assert.Equal(3, new AccessSettings().GetAbsoluteValue());
         none.SetEnabled(false);
         Assert.False(none.Enabled);

@@ -30,7 +30,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
 
         public UsbDevice()
         {
-            CdfLogger.TraceEntryExitLog("UsbDevice::UsbDevice : Entry", new object[] { });
+            CdfLogger.TraceEntryExitLog("UsbDevice::UsbDevice : Entry");
             // The boolean flags start false and the status starts Unknown; the device id, display
             // name, VID, PID and release start unset until Set is called or they are assigned.
             _data.Attach = false;
@@ -39,7 +39,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             _data.OptiVCEnabled = false;
             _data.DenyRule = false;
             _data.GUsbMode = false;
-            CdfLogger.TraceEntryExitLog("UsbDevice::UsbDevice : Exit", new object[] { });
+            CdfLogger.TraceEntryExitLog("UsbDevice::UsbDevice : Exit");
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         private UsbDevice[] InsertDeviceListData;
         private readonly UsbSettings SettingsData = new UsbSettings();
         private readonly object DeviceListLock = new object();
-        private IUsbInsertNotification uin = null;
+        private IUsbInsertNotification insertNotification = null;
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
         public UsbManager(int sessionUniqueId, InteropCallback callbacks, Win32WindowHandle parent)
@@ -168,7 +168,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                                                         string PID = subtree.ReadString();
                                                                         if (subtree.ReadToFollowing("Release"))
                                                                         {
-                                                                            string Release = subtree.ReadString();
+                                                                            string release = subtree.ReadString();
 
                                                                             UsbDevice device = new UsbDevice();
                                                                             device.DisplayName = displayName;
@@ -182,7 +182,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                                                             device.DenyRule = (denyRule == "true");
                                                                             device.VID = VID;
                                                                             device.PID = PID;
-                                                                            device.Release = Release;
+                                                                            device.Release = release;
                                                                             deviceQueue.Enqueue(device);
                                                                         }
                                                                     }
@@ -260,11 +260,11 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                     case "USBDeviceAttach":
                         if (xr.ReadToFollowing("DeviceName"))
                         {
-                            string DeviceName = xr.ReadString();
+                            string deviceName = xr.ReadString();
                             if (xr.ReadToFollowing("ErrorCode"))
                             {
                                 xr.ReadString();
-                                DialogResult result = ShowDialog(Parent, (string.Format(Resources.UsbAttachFailure, DeviceName)), (string.Format(CultureInfo.CurrentUICulture, Resources.UsbErrorCaption)), MessageBoxButtons.YesNo, MessageBoxIcon.Error);
+                                DialogResult result = ShowDialog(Parent, (string.Format(Resources.UsbAttachFailure, deviceName)), (string.Format(CultureInfo.CurrentUICulture, Resources.UsbErrorCaption)), MessageBoxButtons.YesNo, MessageBoxIcon.Error);
                                 if (result == DialogResult.Yes)
                                 {
                                     // The DeviceID is read only after the dialog, so it has to
@@ -272,9 +272,9 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                     // only logged.
                                     if (xr.ReadToFollowing("DeviceID"))
                                     {
-                                        string DeviceID = xr.ReadString();
+                                        string deviceId = xr.ReadString();
                                         TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach>" +
-                                                                            "<DeviceID>" + SecurityElement.Escape(DeviceID) + "</DeviceID>" +
+                                                                            "<DeviceID>" + SecurityElement.Escape(deviceId) + "</DeviceID>" +
                                                                             "<Force>" + "1" + "</Force>" +
                                                                             "</USBDeviceAttach>"));
                                     }
@@ -291,14 +291,14 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                     case "USBDeviceRelease":
                         if (xr.ReadToFollowing("DeviceName"))
                         {
-                            string DeviceName = xr.ReadString();
+                            string deviceName = xr.ReadString();
                             if (xr.ReadToFollowing("ErrorCode"))
                             {
-                                string ErrorCode = xr.ReadString();
+                                string errorCode = xr.ReadString();
                                 // A release failure can only be acknowledged; the error code text
                                 // is shown as it was received.
                                 ShowPopup(Parent,
-                                          (String.Format(CultureInfo.CurrentUICulture, Resources.UsbReleaseFailure, DeviceName, ErrorCode)),
+                                          (String.Format(CultureInfo.CurrentUICulture, Resources.UsbReleaseFailure, deviceName, errorCode)),
                                           (String.Format(CultureInfo.CurrentUICulture, Resources.UsbErrorCaption)),
                                           MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             }
@@ -424,12 +424,12 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                     // The sort runs after the lock is released, on the array that DeviceListData
                     // still points to. Sorting is by display name, then by device ID; both use
                     // culture-sensitive CompareTo and a null name would throw.
-                    Array.Sort<UsbDevice>(devices, delegate(UsbDevice udd1, UsbDevice udd2)
+                    Array.Sort<UsbDevice>(devices, delegate(UsbDevice first, UsbDevice second)
                     {
-                        int i = udd1.DisplayName.CompareTo(udd2.DisplayName);
+                        int i = first.DisplayName.CompareTo(second.DisplayName);
                         if (i == 0)         // 0 is returned if both strings being compared are equal.
                         {
-                            i = udd1.DeviceId.CompareTo(udd2.DeviceId);
+                            i = first.DeviceId.CompareTo(second.DeviceId);
                         }
                         return i;
                     });
@@ -667,15 +667,15 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         /// Passing null clears any earlier notification object without disposing it; insertions
         /// then go back to being sent directly.
         /// </summary>
-        public void RegisterUSBInsertNotification(IUsbInsertNotification iuin, IntPtr ptrAppReceiverInstance)
+        public void RegisterUSBInsertNotification(IUsbInsertNotification notification, IntPtr ptrAppReceiverInstance)
         {
             CdfLogger.TraceEntryExitLog("UsbManager::RegisterUSBInsertNotification : Entry");
-            this.uin = iuin;
-            if (this.uin != null)
+            this.insertNotification = notification;
+            if (this.insertNotification != null)
             {
                 // Gives the notification object this manager, so it can call GetInsertList,
                 // SetInsertList and SendInsertList back.
-                this.uin.Initialize(this.SessionId, this, ptrAppReceiverInstance);
+                this.insertNotification.Initialize(this.SessionId, this, ptrAppReceiverInstance);
             }
             else
             {
@@ -688,7 +688,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         {
             get
             {
-                return this.uin;
+                return this.insertNotification;
             }
         }
 
@@ -700,10 +700,10 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         {
             CdfLogger.TraceEntryExitLog("UsbManager::Dispose(bool) : Entry ({0})", disposing);
 
-            if (this.uin != null)
+            if (this.insertNotification != null)
             {
-                this.uin.Dispose();
-                this.uin = null;
+                this.insertNotification.Dispose();
+                this.insertNotification = null;
             }
 
             CdfLogger.TraceEntryExitLog("UsbManager::Dispose(bool) : Exit");

@@ -22,13 +22,13 @@ namespace Obrotro.RedirectionManager.Manager.Usb
 
         public UsbSettings()
         {
-            CdfLogger.TraceEntryExitLog("UsbSettings::UsbSettings : Entry", new object[] { });
+            CdfLogger.TraceEntryExitLog("UsbSettings::UsbSettings : Entry");
             _data = new UsbSettingsData();
             // Both insertion actions default to Ask, and both read-only flags stay false until Set
             // or the property setters change them.
             _data.NewDevices = UsbInsertionAction.Ask;
             _data.ExistingDevices = UsbInsertionAction.Ask;
-            CdfLogger.TraceEntryExitLog("UsbSettings::UsbSettings : Exit", new object[] { });
+            CdfLogger.TraceEntryExitLog("UsbSettings::UsbSettings : Exit");
         }
 
         public UsbSettingsData Get()

@@ -25,32 +25,32 @@ namespace Obrotro.RedirectionManager.Manager.WC
         public WCManager(int sessionUniqueId, InteropCallback callbacks, Win32WindowHandle parent)
             : base(sessionUniqueId, callbacks, "CTXWC", parent, false)
         {
-            CdfLogger.TraceEntryExitLog(@"WCManager::WCManager : Entry and Exit", new object[] { });
+            CdfLogger.TraceEntryExitLog(@"WCManager::WCManager : Entry and Exit");
         }
 
         /// <summary>
         /// Wraps a native function pointer in the managed delegate type that matches the code, then
         /// hands it to the delegate overload for storage.
         /// </summary>
-        public new void RegisterCallback(SettingsCallbackFunction code, System.IntPtr ptrNativeFunction)
+        public void RegisterCallback(SettingsCallbackFunction code, System.IntPtr ptrNativeFunction)
         {
-            System.Type tDelegateType = null;
+            System.Type delegateType = null;
 
             switch (code)
             {
                 case SettingsCallbackFunction.Get:
                     // The delegate signatures must match the native functions exactly, since the
                     // runtime cannot check the pointer's real signature.
-                    tDelegateType = typeof(Delegate_for_RetrieveSettings);
+                    delegateType = typeof(Delegate_for_RetrieveSettings);
                     break;
                 case SettingsCallbackFunction.Set:
-                    tDelegateType = typeof(Delegate_for_StoreSettings);
+                    delegateType = typeof(Delegate_for_StoreSettings);
                     break;
             }
 
             // For a code other than Get or Set the type stays null, and
             // GetDelegateForFunctionPointer is called with a null type.
-            RegisterCallback(code, System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, tDelegateType));
+            RegisterCallback(code, System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, delegateType));
         }
 
         /// <summary>

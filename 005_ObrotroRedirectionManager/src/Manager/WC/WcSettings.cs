@@ -11,12 +11,10 @@ namespace Obrotro.RedirectionManager.Manager.WC
 
         public WCSettings()
         {
-            CdfLogger.TraceEntryExitLog("WCSettings::WCSettings : Entry", new object[] { });
-            // The string fields start null, and appending to null yields just the literal, so each
-            // field holds only the default text.
-            _data.ServerName += "default servername during construction";
-            _data.DefWebCamName += "default web cam during construction";
-            CdfLogger.TraceEntryExitLog("WCSettings::WCSettings : Exit", new object[] { });
+            CdfLogger.TraceEntryExitLog("WCSettings::WCSettings : Entry");
+            _data.ServerName = "default servername during construction";
+            _data.DefWebCamName = "default web cam during construction";
+            CdfLogger.TraceEntryExitLog("WCSettings::WCSettings : Exit");
         }
 
         public WCSettingsData Get()

@@ -171,7 +171,7 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
                 {
                     // Returns the shared cached object itself, so later replies change what the
                     // caller holds.
-                    settings = (LocalIMESettings)SettingsData;
+                    settings = SettingsData;
                 }
 
                 Monitor.Exit(SettingsData);

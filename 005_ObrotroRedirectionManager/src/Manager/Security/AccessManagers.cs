@@ -24,23 +24,23 @@ namespace Obrotro.RedirectionManager.Manager.Security
 
         /// <summary>
         /// Wraps a native function pointer in the delegate type matching the code. For a code other
-        /// than Get or Set, t stays null and GetDelegateForFunctionPointer throws.
+        /// than Get or Set, delegateType stays null and GetDelegateForFunctionPointer throws.
         /// </summary>
         public void RegisterCallback(COM.SettingsCallbackFunction code, IntPtr ptrNativeFunction)
         {
-            Type t = null;
+            Type delegateType = null;
 
             switch (code)
             {
                 case COM.SettingsCallbackFunction.Get:
-                    t = typeof(Delegate_for_RetrieveSettings);
+                    delegateType = typeof(Delegate_for_RetrieveSettings);
                     break;
                 case COM.SettingsCallbackFunction.Set:
-                    t = typeof(Delegate_for_StoreSettings);
+                    delegateType = typeof(Delegate_for_StoreSettings);
                     break;
             }
 
-            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, t));
+            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, delegateType));
         }
 
         /// <summary>
@@ -115,23 +115,23 @@ namespace Obrotro.RedirectionManager.Manager.Security
         }
 
         /// <summary>
-        /// A code other than Get or Set leaves t null, and the marshalling call throws.
+        /// A code other than Get or Set leaves delegateType null, and the marshalling call throws.
         /// </summary>
         public void RegisterCallback(COM.SettingsCallbackFunction code, IntPtr ptrNativeFunction)
         {
-            Type t = null;
+            Type delegateType = null;
 
             switch (code)
             {
                 case COM.SettingsCallbackFunction.Get:
-                    t = typeof(Delegate_for_RetrieveSettings);
+                    delegateType = typeof(Delegate_for_RetrieveSettings);
                     break;
                 case COM.SettingsCallbackFunction.Set:
-                    t = typeof(Delegate_for_StoreSettings);
+                    delegateType = typeof(Delegate_for_StoreSettings);
                     break;
             }
 
-            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, t));
+            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, delegateType));
         }
 
         public void RegisterCallback(COM.SettingsCallbackFunction code, Delegate method)
@@ -195,7 +195,7 @@ namespace Obrotro.RedirectionManager.Manager.Security
         /// The values match the two low bits of the packed int, so the cast in GetAbsoluteValue
         /// needs no mapping.
         /// </summary>
-        public enum icoSecuritySetting
+        public enum SecurityLevel
         {
             Prompt = 0x00000000,
             Read = 0x00000001,
@@ -203,12 +203,12 @@ namespace Obrotro.RedirectionManager.Manager.Security
             None = 0x00000003
         }
 
-        private icoSecuritySetting _securitySetting;
+        private SecurityLevel _securitySetting;
         private bool _enabled;
         private bool _remember;
         private bool _allowPersist;
 
-        public icoSecuritySetting securitySetting
+        public SecurityLevel securitySetting
         {
             get { return this._securitySetting; }
             set { this._securitySetting = value; }
@@ -226,7 +226,7 @@ namespace Obrotro.RedirectionManager.Manager.Security
             set { _remember = value; }
         }
 
-        public bool AllowPerisit
+        public bool AllowPersist
         {
             get 
             {
@@ -246,8 +246,8 @@ namespace Obrotro.RedirectionManager.Manager.Security
             CdfLogger.TraceEntryExitLog("AccessSettings::AccessSettings : Entry");
             this.Enabled = false;
             this.Remember = false;
-            this.securitySetting = icoSecuritySetting.None;
-            this.AllowPerisit = false;
+            this.securitySetting = SecurityLevel.None;
+            this.AllowPersist = false;
             CdfLogger.TraceEntryExitLog("AccessSettings::AccessSettings : Exit");
         }
 
@@ -259,7 +259,7 @@ namespace Obrotro.RedirectionManager.Manager.Security
         }
 
         /// <summary>
-        /// Only remember and the level are written back; Enabled and AllowPerisit are left out. For
+        /// Only remember and the level are written back; Enabled and AllowPersist are left out. For
         /// example Remember with Read_Write gives 0x4 | 0x2 = 6.
         /// </summary>
         public int GetAbsoluteValue()
@@ -281,29 +281,29 @@ namespace Obrotro.RedirectionManager.Manager.Security
 
         /// <summary>
         /// The disabled and disable-remembering bits are inverted: a clear bit means enabled or
-        /// persistable. For example 0x15 sets Remember, Enabled, AllowPerisit false and level Read.
+        /// persistable. For example 0x15 sets Remember, Enabled, AllowPersist false and level Read.
         /// </summary>
         public void SetAbsoluteValue(int value)
         {
             CdfLogger.TraceEntryExitLog("AccessSettings::SetAbsoluteValue : Entry ({0})", value);
             this.Remember = ((value & REMEMBER) != 0);
             this.Enabled = ((value & DISABLED) == 0);
-            this.AllowPerisit = ((value & DISABLE_REMEMBERING) == 0);
+            this.AllowPersist = ((value & DISABLE_REMEMBERING) == 0);
 
             // Masking with 0x3 leaves only 0 to 3, so one of the cases always matches.
             switch (value & 0x3)
             {
                 case 0:
-                    this.securitySetting = icoSecuritySetting.Prompt;
+                    this.securitySetting = SecurityLevel.Prompt;
                     break;
                 case 1:
-                    this.securitySetting = icoSecuritySetting.Read;
+                    this.securitySetting = SecurityLevel.Read;
                     break;
                 case 2:
-                    this.securitySetting = icoSecuritySetting.Read_Write;
+                    this.securitySetting = SecurityLevel.Read_Write;
                     break;
                 case 3:
-                    this.securitySetting = icoSecuritySetting.None;
+                    this.securitySetting = SecurityLevel.None;
                     break;
             }
 
@@ -338,23 +338,23 @@ namespace Obrotro.RedirectionManager.Manager.Security
         }
 
         /// <summary>
-        /// t stays null for an unknown code, and the marshalling call then throws.
+        /// delegateType stays null for an unknown code, and the marshalling call then throws.
         /// </summary>
         public void RegisterCallback(COM.SettingsCallbackFunction code, IntPtr ptrNativeFunction)
         {
-            Type t = null;
+            Type delegateType = null;
 
             switch (code)
             {
                 case COM.SettingsCallbackFunction.Get:
-                    t = typeof(Delegate_for_RetrieveSettings);
+                    delegateType = typeof(Delegate_for_RetrieveSettings);
                     break;
                 case COM.SettingsCallbackFunction.Set:
-                    t = typeof(Delegate_for_StoreSettings);
+                    delegateType = typeof(Delegate_for_StoreSettings);
                     break;
             }
 
-            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, t));
+            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, delegateType));
         }
 
         public void RegisterCallback(COM.SettingsCallbackFunction code, Delegate method)

@@ -232,7 +232,7 @@ namespace Obrotro.RedirectionManager.Manager.Flash
                 if (isActive)
                 {
                     // The shared cache object is returned, not a copy.
-                    settings = (FlashSettings)SettingsData;
+                    settings = SettingsData;
                 }
 
                 Monitor.Exit(SettingsData);
