@@ -696,7 +696,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         /// Only the notification object is released here; the disposing flag is logged and not
         /// otherwise used.
         /// </summary>
-        protected void Dispose(bool disposing)
+        private void Dispose(bool disposing)
         {
             CdfLogger.TraceEntryExitLog("UsbManager::Dispose(bool) : Entry ({0})", disposing);
 
